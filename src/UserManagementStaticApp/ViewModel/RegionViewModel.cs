@@ -1,0 +1,7 @@
+namespace UserManagementStaticApp.ViewModel
+{
+    public class RegionViewModel: BaseModel
+    {
+        public string Name { get; set; }
+    }
+}

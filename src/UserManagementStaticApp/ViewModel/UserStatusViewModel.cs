@@ -1,0 +1,7 @@
+namespace UserManagementStaticApp.ViewModel
+{
+    public class UserStatusViewModel : BaseModel
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace UserManagementStaticApp.ViewModel
+{
+    public class UserTypeViewModel : BaseModel
+    {
+        public string Name { get; set; }
+    }
+}
