@@ -18,11 +18,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
     using System.Net.Http;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Components.Rendering;
-    using Blazorise.DataGrid;
-    using Blazorise.Charts;
-    using Blazorise.Charts.Annotation;
     using Newtonsoft.Json;
-    using UserManagementStaticApp.Layout;
     using UserManagementStaticApp.ViewModel;
 
     [Authorize]

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using UserManagementStaticApp.Models;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 

@@ -15,10 +15,8 @@ using UserManagementStaticApp.Services;
 using Blazorise;
 using Blazorise.Components;
 using UserManagementStaticApp.ViewModel;
-using UserManagementStaticApp.Common.Utilities;
 using System.Text.RegularExpressions;
 using System.Threading;
-using UserManagementStaticApp.Pages.UserType;
 using KeudellCoding.Blazor.AdvancedBlazorSelect2;
 
 namespace UserManagementStaticApp.Pages.User
@@ -973,6 +971,22 @@ namespace UserManagementStaticApp.Pages.User
                 {
                     roles.Clear();
                     roles = rolesList;
+                }
+            }
+        }
+
+        private async Task OnManagerInputChanged(ChangeEventArgs changeEventArgs)
+        {
+            string searchResults = await LoadOtherCollections("User", "Name", changeEventArgs.Value);
+
+            if (!string.IsNullOrEmpty(searchResults))
+            {
+                var managersList = JsonConvert.DeserializeObject<List<UserViewModel>>(searchResults);
+
+                if (managersList.Any())
+                {
+                    managers.Clear();
+                    managers = managersList;
                 }
             }
         }
