@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Bunit;
+using Bunit.Rendering;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UserManagementStaticApp.Services;
+
+namespace UserManagementStaticApp.Tests;
+
+/// <summary>Starts the UserManagement API stand-in from stubs/ on a free port for all tests, and stops it afterwards.</summary>
+public sealed class ApiStandIn : IDisposable
+{
+    private readonly Process process;
+
+    public ApiStandIn()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "UserManagementStaticApp.slnx")))
+            root = Path.GetDirectoryName(root);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new ProcessStartInfo("node", Path.Combine(root, "stubs", "user-management-api", "server.js")) { RedirectStandardOutput = true };
+        start.Environment["API_PORT"] = port.ToString();
+        process = Process.Start(start);
+        process.StandardOutput.ReadLine();
+        Address = new Uri($"http://127.0.0.1:{port}/");
+    }
+
+    public Uri Address { get; }
+
+    public void Dispose() => process.Kill();
+}
+
+[CollectionDefinition("api")]
+public class ApiCollection : ICollectionFixture<ApiStandIn> { }
+
+/// <summary>Renders the real pages with the services as Program.cs registers them, signed in as the seeded administrator.</summary>
+[Collection("api")]
+public abstract class PageTest : BunitContext
+{
+    protected const string AdminId = "6570a0000000000000000001";
+    private readonly HttpClient http;
+
+    protected PageTest(ApiStandIn api, string storedUserId = AdminId)
+    {
+        http = new HttpClient { BaseAddress = api.Address };
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        JSInterop.Setup<string>("localStorage.getItem", call => (string)call.Arguments[0] == "userId")
+            .SetResult(storedUserId == null ? null : JsonConvert.SerializeObject(storedUserId));
+        Services.AddOidcAuthentication(options => options.ProviderOptions.Authority = "http://localhost");
+        Services.AddScoped<ILocalStorageService, LocalStorageService>();
+        Services.AddScoped<IAccountService, AccountService>();
+        Services.AddScoped(sp => new UserManagementApiServiceClient(new HttpClient { BaseAddress = api.Address }));
+        AddAuthorization().SetAuthorized("System Administrator");
+    }
+
+    protected string Location => Services.GetRequiredService<NavigationManager>().Uri.Replace("http://localhost/", "/");
+
+    protected static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    protected JToken Call(HttpMethod method, string path, object body = null)
+    {
+        var request = new HttpRequestMessage(method, "api/modules/" + path);
+        if (body != null)
+            request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+        return JObject.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["Result"];
+    }
+
+    protected string Add(string collection, object document) => (string)Call(HttpMethod.Post, collection, document);
+
+    protected JToken Get(string collection, string id) => Call(HttpMethod.Get, $"{collection}/{id}");
+
+    protected JArray Find(string collection, string query) => (JArray)Call(HttpMethod.Post, $"{collection}/search", query);
+
+    protected static void Type<T>(IRenderedComponent<T> cut, string placeholder, string text) where T : IComponent
+        => cut.WaitForElement($"input[placeholder='{placeholder}']", TimeSpan.FromSeconds(10)).Input(text);
+
+    protected static void Click<T>(IRenderedComponent<T> cut, string text) where T : IComponent
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), button => button.TextContent.Trim() == text), TimeSpan.FromSeconds(10));
+        cut.FindAll("button").First(button => button.TextContent.Trim() == text).Click();
+    }
+
+    /// <summary>Types into an autocomplete and chooses the item shown with that text.</summary>
+    protected static void Choose<T>(IRenderedComponent<T> cut, string placeholder, string typed, string item) where T : IComponent
+    {
+        Type(cut, placeholder, typed);
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".dropdown-item"), a => a.TextContent == item), TimeSpan.FromSeconds(10));
+        cut.FindAll(".dropdown-item").First(a => a.TextContent == item).Click();
+    }
+
+    /// <summary>Clicks the button until done() holds: the uniqueness checks behind it run against the API, and while
+    /// the page saves it shows its spinner in place of the button.</summary>
+    protected static void Submit<T>(IRenderedComponent<T> cut, string button, Func<bool> done) where T : IComponent
+    {
+        var until = DateTime.Now.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.Now < until, "not saved: " + cut.Markup);
+            cut.FindAll("button").FirstOrDefault(element => element.TextContent.Trim() == button)?.Click();
+            Thread.Sleep(200);
+        }
+    }
+
+    /// <summary>Clicks the button a few times, letting the checks finish, and returns the page's address then.</summary>
+    protected string Refused<T>(IRenderedComponent<T> cut, string button) where T : IComponent
+    {
+        for (var i = 0; i < 5; i++, Thread.Sleep(300))
+            Click(cut, button);
+        return Location;
+    }
+
+    protected IRenderedComponent<ContainerFragment> Open(Type page, string id = null) => Render(builder =>
+    {
+        builder.OpenComponent(0, page);
+        if (id != null)
+            builder.AddAttribute(1, "Id", id);
+        builder.CloseComponent();
+    });
+
+    protected void Navigate(string address) => Services.GetRequiredService<NavigationManager>().NavigateTo(address);
+
+    protected static string[] Errors<T>(IRenderedComponent<T> cut) where T : IComponent
+        => cut.FindAll(".invalid-feedback").Select(error => error.TextContent.Trim()).ToArray();
+
+    protected static void Shows<T>(IRenderedComponent<T> cut, string text) where T : IComponent
+        => cut.WaitForAssertion(() => Assert.Contains(text, cut.Markup), TimeSpan.FromSeconds(10));
+}
