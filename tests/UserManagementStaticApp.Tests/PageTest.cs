@@ -109,11 +109,15 @@ public abstract class PageTest : BunitContext
         }
     }
 
-    /// <summary>Clicks the button a few times, letting the checks finish, and returns the page's address then.</summary>
-    protected string Refused<T>(IRenderedComponent<T> cut, string button) where T : IComponent
+    /// <summary>Lets the page's checks of what was typed finish, clicks the button a few times, and returns the page's
+    /// address then, once the error is shown.</summary>
+    protected string Refused<T>(IRenderedComponent<T> cut, string button, string error) where T : IComponent
     {
-        for (var i = 0; i < 5; i++, Thread.Sleep(300))
+        try { cut.WaitForAssertion(() => Assert.Contains(error, Errors(cut)), TimeSpan.FromSeconds(2)); }
+        catch (Exception) { }
+        for (var i = 0; i < 3; i++, Thread.Sleep(300))
             Click(cut, button);
+        cut.WaitForAssertion(() => Assert.Contains(error, Errors(cut)), TimeSpan.FromSeconds(10));
         return Location;
     }
 

@@ -139,11 +139,9 @@ public class SetupPageTests : PageTest
             Navigate("/");
             var cut = Open(page);
             Type(cut, placeholder, name.ToUpperInvariant());
-            Assert.Equal("/", Refused(cut, "Create and Save"));
-            Assert.Contains(duplicate, Errors(cut));
+            Assert.Equal("/", Refused(cut, "Create and Save", duplicate));
             Type(cut, placeholder, "");
-            Assert.Equal("/", Refused(cut, "Create and Save"));
-            Assert.Contains(empty, Errors(cut));
+            Assert.Equal("/", Refused(cut, "Create and Save", empty));
             Assert.Single(Find(collection, $"{{\"{field}\":/^{name}$/i}}"));
         }
     }
@@ -153,12 +151,10 @@ public class SetupPageTests : PageTest
     {
         Navigate("/");
         var reason = Render<CreateTerminationReason>();
-        Assert.Equal("/", Refused(reason, "Create and Save"));
-        Assert.Contains("Enter name", Errors(reason));
+        Assert.Equal("/", Refused(reason, "Create and Save", "Enter name"));
         var portal = Render<CreatePortal>();
         Type(portal, "Enter portal name", Unique("No url "));
-        Assert.Equal("/", Refused(portal, "Create and Save"));
-        Assert.Contains("Enter URL", Errors(portal));
+        Assert.Equal("/", Refused(portal, "Create and Save", "Enter URL"));
     }
 
     [Fact]
@@ -172,8 +168,7 @@ public class SetupPageTests : PageTest
         Choose(cut, "Select portal", portal[..5], portal);
         Choose(cut, "Select user", "Sys", "System Administrator (admin@usermanagement.local)");
         Type(cut, "Enter name", "second");
-        Assert.Equal("/", Refused(cut, "Create and Save"));
-        Assert.Contains("Portal username for given user already exist!", Errors(cut));
+        Assert.Equal("/", Refused(cut, "Create and Save", "Portal username for given user already exist!"));
         Assert.Single(Find("PortalUser", $"{{\"PortalId\":\"{portalId}\"}}"));
     }
 }
