@@ -21,7 +21,7 @@ namespace KeudellCoding.Blazor.AdvancedBlazorSelect2
         [Parameter] public bool Multiselect { get; set; }
         [Parameter] public List<TItem> Value { get; set; }
 
-        protected override async Task OnParametersSetAsync() => options = await FilterFunction(Datasource, filter, CancellationToken.None);
+        protected override async Task OnParametersSetAsync() => options = Datasource == null ? options : await FilterFunction(Datasource, filter, CancellationToken.None);
 
         private async Task OnFilter(ChangeEventArgs e)
         {

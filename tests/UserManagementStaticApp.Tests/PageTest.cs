@@ -48,7 +48,7 @@ public abstract class PageTest : BunitContext
     protected const string AdminId = "6570a0000000000000000001";
     private readonly HttpClient http;
 
-    protected PageTest(ApiStandIn api, string storedUserId = AdminId)
+    protected PageTest(ApiStandIn api, string storedUserId = AdminId, Uri apiAddress = null)
     {
         http = new HttpClient { BaseAddress = api.Address };
         JSInterop.Mode = JSRuntimeMode.Loose;
@@ -57,7 +57,7 @@ public abstract class PageTest : BunitContext
         Services.AddOidcAuthentication(options => options.ProviderOptions.Authority = "http://localhost");
         Services.AddScoped<ILocalStorageService, LocalStorageService>();
         Services.AddScoped<IAccountService, AccountService>();
-        Services.AddScoped(sp => new UserManagementApiServiceClient(new HttpClient { BaseAddress = api.Address }));
+        Services.AddScoped(sp => new UserManagementApiServiceClient(new HttpClient { BaseAddress = apiAddress ?? api.Address }));
         AddAuthorization().SetAuthorized("System Administrator");
     }
 

@@ -110,9 +110,9 @@ namespace UserManagementStaticApp.Pages.Campaign
                 notificationAlert.Show();
                 pageProgressVisible = false;
             }
-            if (pageNo * pageSize > totalCount && pageNo <= 1)
+            if (pageNo * pageSize >= totalCount && pageNo <= 1)
                 hideNext = hidePrevious = true;
-            else if (pageNo * pageSize > totalCount && pageNo > 1)
+            else if (pageNo * pageSize >= totalCount && pageNo > 1)
             {
                 hidePrevious = false;
                 hideNext = true;
