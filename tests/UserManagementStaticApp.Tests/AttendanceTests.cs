@@ -28,10 +28,10 @@ public class AttendanceTests : PageTest
         cut.WaitForAssertion(() => Assert.Equal(stored.Take(10), Names()), TimeSpan.FromSeconds(10));
         Click(cut, "Next");
         cut.WaitForAssertion(() => Assert.Equal(stored.Skip(10).Take(10), Names()), TimeSpan.FromSeconds(10));
-        var last = cut.FindAll("tr").Last();
-        Assert.Matches(@"^\d+:30$", last.Children[1].TextContent.Trim());
-        last.QuerySelector("button").Click();
-        Assert.Equal($"/AttendanceConfiguration/Edit/{(string)Find("AttendanceConfiguration", "{}").Skip(10).Last()["_id"]}", Location);
+        Assert.Matches(@"^\d+:30$", cut.FindAll("tr").Last().Children[1].TextContent.Trim());
+        var edit = $"/AttendanceConfiguration/Edit/{(string)Find("AttendanceConfiguration", "{}").Skip(10).Last()["_id"]}";
+        Act(cut, () => cut.FindAll("tr").Last().QuerySelector("button").Click());
+        Assert.Equal(edit, Location);
         Click(cut, "Add Attendance Configuration");
         Assert.Equal("/AttendanceConfiguration/Create", Location);
     }
@@ -43,8 +43,8 @@ public class AttendanceTests : PageTest
         var roleId = Add("Role", new { RoleName = role, Active = true });
         var cut = Render<CreateAttendanceConfiguration>();
         Choose(cut, "Select Role", role[..9], role);
-        cut.Find("select").Change("Verify");
-        cut.Find("input[type=time]").Change("01:30");
+        Act(cut, () => cut.Find("select").Change("Verify"));
+        Act(cut, () => cut.Find("input[type=time]").Change("01:30"));
         Save(cut, () => Location == "/AttendanceConfiguration");
         var config = Find("AttendanceConfiguration", $"{{\"RoleId\":\"{roleId}\"}}").Single();
         Assert.Equal(new[] { "Verify", "Save" }, config["Features"].ToObject<string[]>());
@@ -52,7 +52,7 @@ public class AttendanceTests : PageTest
 
         var edit = Edit((string)config["_id"]);
         Assert.Equal((role, "Verify", "01:30"), (edit.Find("input[placeholder='Select Role']").GetAttribute("value"), edit.Find("select").GetAttribute("value"), edit.Find("input[type=time]").GetAttribute("value")));
-        edit.Find("input[type=time]").Change("02:15");
+        Act(edit, () => edit.Find("input[type=time]").Change("02:15"));
         Save(edit, () => (double)Get("AttendanceConfiguration", (string)config["_id"])["FreezeTime"] == 2.25);
         Assert.Equal(("/AttendanceConfiguration", AdminId), (Location, (string)Get("AttendanceConfiguration", (string)config["_id"])["UpdatedBy"]));
     }
@@ -69,7 +69,7 @@ public class AttendanceTests : PageTest
         })
         {
             var cut = Edit(id);
-            cut.Find("select").Change(access);
+            Act(cut, () => cut.Find("select").Change(access));
             Save(cut, () => Location == "/AttendanceConfiguration");
             Assert.Equal(features, Get("AttendanceConfiguration", id)["Features"].ToObject<string[]>());
         }

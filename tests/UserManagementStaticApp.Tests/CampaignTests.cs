@@ -32,7 +32,7 @@ public class CampaignTests : PageTest
         Assert.Equal((false, true), (Hidden(cut, "Previous"), Hidden(cut, "Next")));
         Click(cut, "Previous");
         cut.WaitForAssertion(() => Assert.Equal(10, Rows(cut, prefix).Length), TimeSpan.FromSeconds(10));
-        cut.Find("input[type=checkbox]").Change(true);
+        Act(cut, () => cut.Find("input[type=checkbox]").Change(true));
         Click(cut, "Search");
         cut.WaitForAssertion(() => Assert.Equal(new[] { prefix + " closed" }, Rows(cut, prefix)), TimeSpan.FromSeconds(10));
     }
@@ -59,8 +59,8 @@ public class CampaignTests : PageTest
         var cut = Render<CreateCampaign>();
         Type(cut, "Enter campaign name", name);
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".select2-option").Count), TimeSpan.FromSeconds(10));
-        cut.FindAll(".select2-option").First(option => option.TextContent == "Vodacom").Click();
-        cut.FindAll(".select2-option").First(option => option.TextContent == "Telkom").Click();
+        Act(cut, () => cut.FindAll(".select2-option").First(option => option.TextContent == "Vodacom").Click());
+        Act(cut, () => cut.FindAll(".select2-option").First(option => option.TextContent == "Telkom").Click());
         Type(cut, "Enter description", "Outbound sales");
         Choose(cut, "Select region", region[..8], region);
         Submit(cut, "Create and Save", () => Location == "/Campaign");
@@ -73,7 +73,7 @@ public class CampaignTests : PageTest
         var edit = Render<CreateCampaign>(parameters => parameters.Add(page => page.Id, id));
         edit.WaitForAssertion(() => Assert.Equal(name, edit.Find("input[placeholder='Enter campaign name']").GetAttribute("value")), TimeSpan.FromSeconds(10));
         Assert.Equal((region, "Outbound sales"), (edit.Find("input[placeholder='Select region']").GetAttribute("value"), edit.Find("input[placeholder='Enter description']").GetAttribute("value")));
-        edit.FindAll(".select2-choice").First(choice => choice.TextContent == "Vodacom").QuerySelector("button").Click();
+        Act(edit, () => edit.FindAll(".select2-choice").First(choice => choice.TextContent == "Vodacom").QuerySelector("button").Click());
         Type(edit, "Enter description", "Inbound sales");
         Submit(edit, "Update and Save", () => Location == "/Campaign");
         var changed = Get("Campaign", id);

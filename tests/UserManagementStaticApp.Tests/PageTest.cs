@@ -80,12 +80,18 @@ public abstract class PageTest : BunitContext
     protected JArray Find(string collection, string query) => (JArray)Call(HttpMethod.Post, $"{collection}/search", query);
 
     protected static void Type<T>(IRenderedComponent<T> cut, string placeholder, string text) where T : IComponent
-        => cut.WaitForElement($"input[placeholder='{placeholder}']", TimeSpan.FromSeconds(10)).Input(text);
+    {
+        cut.WaitForElement($"input[placeholder='{placeholder}']", TimeSpan.FromSeconds(10));
+        Act(cut, () => cut.Find($"input[placeholder='{placeholder}']").Input(text));
+    }
+
+    /// <summary>Finds and acts on the rendered page in one go, so that no render comes in between.</summary>
+    protected static void Act<T>(IRenderedComponent<T> cut, Action action) where T : IComponent => cut.InvokeAsync(action).Wait();
 
     protected static void Click<T>(IRenderedComponent<T> cut, string text) where T : IComponent
     {
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), button => button.TextContent.Trim() == text), TimeSpan.FromSeconds(10));
-        cut.FindAll("button").First(button => button.TextContent.Trim() == text).Click();
+        Act(cut, () => cut.FindAll("button").First(button => button.TextContent.Trim() == text).Click());
     }
 
     /// <summary>Types into an autocomplete and chooses the item shown with that text.</summary>
@@ -93,19 +99,19 @@ public abstract class PageTest : BunitContext
     {
         Type(cut, placeholder, typed);
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".dropdown-item"), a => a.TextContent == item), TimeSpan.FromSeconds(10));
-        cut.FindAll(".dropdown-item").First(a => a.TextContent == item).Click();
+        Act(cut, () => cut.FindAll(".dropdown-item").First(a => a.TextContent == item).Click());
     }
 
-    /// <summary>Clicks the button until done() holds: the uniqueness checks behind it run against the API, and while
-    /// the page saves it shows its spinner in place of the button.</summary>
+    /// <summary>Clicks the button until done() holds: the uniqueness checks behind it run against the API, so a click
+    /// may only start them; after each click the save gets time to finish before the next.</summary>
     protected static void Submit<T>(IRenderedComponent<T> cut, string button, Func<bool> done) where T : IComponent
     {
-        var until = DateTime.Now.AddSeconds(10);
-        while (!done())
+        for (var clicks = 0; !done(); clicks++)
         {
-            Assert.True(DateTime.Now < until, "not saved: " + cut.Markup);
-            cut.FindAll("button").FirstOrDefault(element => element.TextContent.Trim() == button)?.Click();
-            Thread.Sleep(200);
+            Assert.True(clicks < 10, "not saved: " + cut.Markup);
+            Act(cut, () => cut.FindAll("button").FirstOrDefault(element => element.TextContent.Trim() == button)?.Click());
+            for (var wait = 0; wait < 30 && !done(); wait++)
+                Thread.Sleep(50);
         }
     }
 

@@ -35,7 +35,7 @@ public class SetupPageTests : PageTest
         var cut = Render<CreateRole>();
         Type(cut, "Enter role name", name);
         Type(cut, "Enter description", "Leads a team");
-        cut.Find("input[type=checkbox]").Change(true);
+        Act(cut, () => cut.Find("input[type=checkbox]").Change(true));
         Submit(cut, "Create and Save", () => Location == "/Role");
         var role = Find("Role", $"{{\"RoleName\":\"{name}\"}}").Single();
         Assert.Equal(("Leads a team", true, AdminId), ((string)role["Description"], (bool)role["ManagerRole"], (string)role["CreatedBy"]));
@@ -113,7 +113,7 @@ public class SetupPageTests : PageTest
             var cut = Open(list);
             Shows(cut, name);
             Assert.DoesNotContain(name + " deleted", cut.Markup);
-            cut.FindAll("tr").Single(row => row.TextContent.Contains(name)).QuerySelector("button").Click();
+            Act(cut, () => cut.FindAll("tr").Single(row => row.TextContent.Contains(name)).QuerySelector("button").Click());
             Assert.Equal($"/{collection}/Edit/{id}", Location);
             Click(cut, "Add");
             Assert.Equal($"/{collection}/Create", Location);

@@ -59,13 +59,14 @@ public class UserTests : PageTest
         Assert.True(cut.FindAll("button").Single(b => b.TextContent == "Next").HasAttribute("hidden"));
         Click(cut, "Previous");
         cut.WaitForAssertion(() => Assert.Equal(10, cut.FindAll("tr").Count(row => row.TextContent.Contains(surname))), TimeSpan.FromSeconds(10));
-        cut.Find("input[type=checkbox]").Change(true);
+        Act(cut, () => cut.Find("input[type=checkbox]").Change(true));
         Click(cut, "Search");
         cut.WaitForAssertion(() => Assert.Equal("Deleted", cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
-        cut.Find("input[type=checkbox]").Change(false);
+        Act(cut, () => cut.Find("input[type=checkbox]").Change(false));
         Type(cut, "Search User", "page3");
         Click(cut, "Search");
-        cut.WaitForAssertion(() => cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).QuerySelector("button").Click(), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tr"), row => row.TextContent.Contains(surname)), TimeSpan.FromSeconds(10));
+        Act(cut, () => cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).QuerySelector("button").Click());
         Assert.Equal($"/User/Edit/{ids[3]}", Location);
         Click(cut, "Add User");
         Assert.Equal("/User/Create", Location);
@@ -91,7 +92,7 @@ public class UserTests : PageTest
         Choose(cut, "Select Role", role[..10], role);
         Choose(cut, "Select Manager", "Sys", "System Administrator");
         Choose(cut, "Select region", region[..12], region);
-        cut.FindAll(".select2-option").First(option => option.TextContent == "Reports").Click();
+        Act(cut, () => cut.FindAll(".select2-option").First(option => option.TextContent == "Reports").Click());
         Choose(cut, "Select Campaign", campaign[..14], campaign);
         Type(cut, "Wave", "W1");
         Type(cut, "Client", "Acme");
@@ -158,7 +159,7 @@ public class UserTests : PageTest
         var reasonId = Add("TerminationReason", new { Name = reason, Active = true });
         var id = StoreUser();
         var cut = Edit(id);
-        cut.FindAll("input[type=date]")[1].Change("2025-06-30");
+        Act(cut, () => cut.FindAll("input[type=date]")[1].Change("2025-06-30"));
         Choose(cut, "Select Termination Reason", reason[..9], reason);
         Type(cut, "Termination Notes", "Misconduct");
         Save(cut);
@@ -167,7 +168,7 @@ public class UserTests : PageTest
 
         cut = Edit(id);
         Assert.Equal(reason, cut.Find("input[placeholder='Select Termination Reason']").GetAttribute("value"));
-        cut.FindAll("input[type=date]")[1].Change("");
+        Act(cut, () => cut.FindAll("input[type=date]")[1].Change(""));
         Save(cut);
         user = Get("User", id);
         Assert.Equal(true, (bool)user["Active"]);
@@ -193,7 +194,7 @@ public class UserTests : PageTest
             Assert.Equal("/", Refused(cut, "Update and Save", error));
             Type(cut, placeholder, before);
         }
-        cut.FindAll("input[type=date]")[1].Change("2024-02-01");
+        Act(cut, () => cut.FindAll("input[type=date]")[1].Change("2024-02-01"));
         Assert.Equal("/", Refused(cut, "Update and Save", "Termination Date should be greater than joining date"));
         Assert.Null(Get("User", id)["UpdatedBy"]);
     }
@@ -205,7 +206,7 @@ public class UserTests : PageTest
         Type(cut, "Enter Contact Number", "082");
         Type(cut, "Enter Contact Number", "082a");
         cut.WaitForAssertion(() => Assert.Equal("082", cut.Find("input[placeholder='Enter Contact Number']").GetAttribute("value")));
-        cut.FindAll("input[type=radio]")[1].Change(true);
+        Act(cut, () => cut.FindAll("input[type=radio]")[1].Change(true));
         Type(cut, "Please enter Passport", "AB12");
         Type(cut, "Please enter Passport", "AB12-");
         cut.WaitForAssertion(() => Assert.Equal("AB12", cut.Find("input[placeholder='Please enter Passport']").GetAttribute("value")));
