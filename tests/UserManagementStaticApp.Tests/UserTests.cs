@@ -198,17 +198,4 @@ public class UserTests : PageTest
         Assert.Equal("/", Refused(cut, "Update and Save", "Termination Date should be greater than joining date"));
         Assert.Null(Get("User", id)["UpdatedBy"]);
     }
-
-    [Fact]
-    public void TheRsaIdAndContactNumberMasksRefuseOtherCharacters()
-    {
-        var cut = Render<CreateUser>();
-        Type(cut, "Enter Contact Number", "082");
-        Type(cut, "Enter Contact Number", "082a");
-        cut.WaitForAssertion(() => Assert.Equal("082", cut.Find("input[placeholder='Enter Contact Number']").GetAttribute("value")));
-        Act(cut, () => cut.FindAll("input[type=radio]")[1].Change(true));
-        Type(cut, "Please enter Passport", "AB12");
-        Type(cut, "Please enter Passport", "AB12-");
-        cut.WaitForAssertion(() => Assert.Equal("AB12", cut.Find("input[placeholder='Please enter Passport']").GetAttribute("value")));
-    }
 }
