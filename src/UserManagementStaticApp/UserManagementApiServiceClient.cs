@@ -73,17 +73,22 @@ namespace UserManagementStaticApp
 
         public Task<SwaggerResponse<GetModuleListResponse>> SearchWithMongoQueryAsync(string collectionName, int pageNo, int pageSize, string query)
         {
-            return SendAsync<GetModuleListResponse>(HttpMethod.Post, Path(collectionName, $"search?pageNo={pageNo}&pageSize={pageSize}"), new StringContent(query ?? string.Empty, Encoding.UTF8, "text/plain"));
+            return ListAsync(collectionName, "search", pageNo, pageSize, new StringContent(query ?? string.Empty, Encoding.UTF8, "text/plain"));
         }
 
         public Task<SwaggerResponse<GetModuleListResponse>> SearchWithMongoQueryAIgentAsync(string collectionName, int pageNo, int pageSize, string query)
         {
-            return SendAsync<GetModuleListResponse>(HttpMethod.Post, Path(collectionName, $"search-aigent?pageNo={pageNo}&pageSize={pageSize}"), new StringContent(query ?? string.Empty, Encoding.UTF8, "text/plain"));
+            return ListAsync(collectionName, "search-aigent", pageNo, pageSize, new StringContent(query ?? string.Empty, Encoding.UTF8, "text/plain"));
         }
 
         public Task<SwaggerResponse<GetModuleListResponse>> SearchWithMongoAggregateAsync(string collectionName, int pageNo, int pageSize, IEnumerable<string> stages)
         {
-            return SendAsync<GetModuleListResponse>(HttpMethod.Post, Path(collectionName, $"aggregate?pageNo={pageNo}&pageSize={pageSize}"), Json(stages));
+            return ListAsync(collectionName, "aggregate", pageNo, pageSize, Json(stages));
+        }
+
+        private Task<SwaggerResponse<GetModuleListResponse>> ListAsync(string collectionName, string action, int pageNo, int pageSize, HttpContent body)
+        {
+            return SendAsync<GetModuleListResponse>(HttpMethod.Post, Path(collectionName, $"{action}?pageNo={pageNo}&pageSize={pageSize}"), body);
         }
 
         private static string Path(string collectionName, string rest)

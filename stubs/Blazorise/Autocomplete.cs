@@ -46,7 +46,11 @@ namespace Blazorise.Components
             builder.CloseComponent();
         }
 
-        protected override void OnAfterRender(bool firstRender) => validation?.Attach(() => SelectedValue, null);
+        protected override void OnAfterRender(bool firstRender)
+        {
+            if (firstRender)
+                validation?.Attach(() => SelectedValue, null);
+        }
 
         private void BuildInput(RenderTreeBuilder builder)
         {

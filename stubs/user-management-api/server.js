@@ -39,16 +39,18 @@ function store(name, doc) {
   const docs = source(name);
   const index = docs.findIndex(stored => stored._id === doc._id);
   if (index >= 0) docs[index] = doc;
-  else docs.push({ ...doc, _id: randomBytes(12).toString("hex") });
-  return docs[index >= 0 ? index : docs.length - 1]._id;
+  else docs.push((doc = { ...doc, _id: randomBytes(12).toString("hex") }));
+  return doc._id;
 }
 
 function route(method, url, body) {
   const [, api, modules, name, rest] = url.pathname.split("/").map(decodeURIComponent);
   if (api !== "api" || modules !== "modules" || !name) return [404, { Message: "Not Found" }];
-  const found = source(name).find(doc => doc._id === rest);
-  if (method === "GET" && rest) return found ? [200, { Result: found }] : [404, { Message: "No Data Found" }];
-  if (method === "PUT" && rest) return found ? [200, { Result: store(name, { ...JSON.parse(body), _id: rest }), Message: "Updated" }] : [404, { Message: "No Data Found" }];
+  if (method === "GET" || method === "PUT") {
+    const found = rest && source(name).find(doc => doc._id === rest);
+    if (!found) return [404, { Message: rest ? "No Data Found" : "Not Found" }];
+    return method === "GET" ? [200, { Result: found }] : [200, { Result: store(name, { ...JSON.parse(body), _id: rest }), Message: "Updated" }];
+  }
   if (method !== "POST") return [404, { Message: "Not Found" }];
   if (!rest) return [200, { Result: store(name, { ...JSON.parse(body), _id: null }), Message: "Created" }];
   if (rest === "bulk") return [200, { Result: JSON.parse(body).map(doc => store(name, doc)), Message: "Saved" }];
