@@ -102,13 +102,23 @@ namespace UserManagementStaticApp
             return new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
         }
 
-        /// <summary>Sends the request; any answer, success or not, comes back with its status code and body.</summary>
-        private async Task<SwaggerResponse<TResult>> SendAsync<TResult>(HttpMethod method, string path, HttpContent content) where TResult : new()
+        /// <summary>Sends the request; any answer, success or not, comes back with its status code and body.
+        /// An error answer whose body is not JSON comes back with that body as its message.</summary>
+        private async Task<SwaggerResponse<TResult>> SendAsync<TResult>(HttpMethod method, string path, HttpContent content) where TResult : GenericResponse, new()
         {
             using var request = new HttpRequestMessage(method, path) { Content = content };
             using var response = await _httpClient.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
-            return new SwaggerResponse<TResult>((int)response.StatusCode, JsonConvert.DeserializeObject<TResult>(body) ?? new TResult());
+            TResult result;
+            try
+            {
+                result = JsonConvert.DeserializeObject<TResult>(body) ?? new TResult();
+            }
+            catch (JsonException) when (!response.IsSuccessStatusCode)
+            {
+                result = new TResult { Message = body };
+            }
+            return new SwaggerResponse<TResult>((int)response.StatusCode, result);
         }
     }
 }

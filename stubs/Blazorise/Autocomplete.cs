@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -25,17 +26,19 @@ namespace Blazorise.Components
         [Parameter] public string SelectedText { get; set; }
         [Parameter] public EventCallback<string> SelectedTextChanged { get; set; }
         [Parameter] public Action<ValidatorEventArgs> Validator { get; set; }
+        [Parameter] public Func<ValidatorEventArgs, CancellationToken, Task> AsyncValidator { get; set; }
         [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> Attributes { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            if (Validator == null)
+            if (Validator == null && AsyncValidator == null)
             {
                 BuildInput(builder);
                 return;
             }
             builder.OpenComponent<Validation>(0);
             builder.AddAttribute(1, "Validator", Validator);
+            builder.AddAttribute(1, "AsyncValidator", AsyncValidator);
             builder.AddAttribute(2, "ChildContent", (RenderFragment)(content =>
             {
                 BuildInput(content);

@@ -1,9 +1,11 @@
+using System.Net;
 using System.Security.Claims;
 using Bunit.TestDoubles;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
 using UserManagementStaticApp.Pages;
+using UserManagementStaticApp.Pages.Region;
 using UserManagementStaticApp.Pages.Role;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.Shared;
@@ -37,8 +39,8 @@ public class AppTests : PageTest
         var layout = Render<MainLayout>(parameters => parameters.Add(p => p.Body, (RenderFragment)(body => body.AddContent(0, "page"))));
         Assert.Contains("Jane Doe", layout.Markup);
         Click(layout, "Log out");
-        Assert.Equal(("/authentication/logout", ""), (Location, account.AgentName));
-        Assert.Contains(JSInterop.Invocations["localStorage.removeItem"], call => (string)call.Arguments[0] == "agentName");
+        Assert.Equal(("/authentication/logout", "", ""), (Location, account.AgentName, account.UserId));
+        Assert.Equal(new[] { "agentName", "userId" }, JSInterop.Invocations["localStorage.removeItem"].Select(call => (string)call.Arguments[0]));
     }
 
     [Fact]
@@ -59,9 +61,26 @@ public class AppTests : PageTest
         Click(users, "Search");
         Assert.StartsWith("Unterminated regular expression", Alert(users));
     }
+
+    [Fact]
+    public void AnErrorAnswerThatIsNotJsonIsShownInTheAlert()
+    {
+        Services.AddScoped(sp => new UserManagementApiServiceClient(new HttpClient(new PlainTextAnswer()) { BaseAddress = new Uri("http://localhost/") }));
+        var regions = Render<Region>();
+        Assert.Equal("Bad Gateway", Alert(regions));
+    }
+
+    private sealed class PlainTextAnswer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(10, cancellationToken);
+            return new HttpResponseMessage(HttpStatusCode.BadGateway) { Content = new StringContent("Bad Gateway") };
+        }
+    }
 }
 
-/// <summary>Every page refuses, and calls no API, while no user is stored.</summary>
+/// <summary>Every page refuses, and calls no API, while no user is stored: the browser's storage answers after the first render.</summary>
 public class NoUserTests : PageTest
 {
     public NoUserTests(ApiStandIn api) : base(api, storedUserId: null, apiAddress: new Uri("http://127.0.0.1:9/")) { }
@@ -71,8 +90,11 @@ public class NoUserTests : PageTest
     {
         foreach (var page in typeof(Program).Assembly.GetTypes().Where(type => type.GetCustomAttributes(typeof(RouteAttribute), false).Any() && type != typeof(Authentication)))
         {
+            var storage = JSInterop.Setup<string>("localStorage.getItem", call => (string)call.Arguments[0] == "userId");
             var cut = Open(page, page.Name.StartsWith("Create") ? "6570a0000000000000000001" : null);
+            cut.InvokeAsync(() => storage.SetResult(null)).Wait();
             cut.WaitForAssertion(() => Assert.Equal("User not found", cut.Find(".alert span").TextContent), TimeSpan.FromSeconds(5));
+            Assert.Empty(cut.FindAll(".loader"));
         }
     }
 }

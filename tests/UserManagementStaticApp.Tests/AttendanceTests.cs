@@ -55,6 +55,9 @@ public class AttendanceTests : PageTest
         Act(edit, () => edit.Find("input[type=time]").Change("02:15"));
         Save(edit, () => (double)Get("AttendanceConfiguration", (string)config["_id"])["FreezeTime"] == 2.25);
         Assert.Equal(("/AttendanceConfiguration", AdminId), (Location, (string)Get("AttendanceConfiguration", (string)config["_id"])["UpdatedBy"]));
+        edit = Edit((string)config["_id"]);
+        Act(edit, () => edit.Find("input[type=time]").Change(""));
+        Save(edit, () => (double)Get("AttendanceConfiguration", (string)config["_id"])["FreezeTime"] == 0);
     }
 
     [Fact]
@@ -84,9 +87,7 @@ public class AttendanceTests : PageTest
         Navigate("/");
         var cut = Render<CreateAttendanceConfiguration>();
         Choose(cut, "Select Role", role[..9], role);
-        for (var i = 0; i < 5; i++, Thread.Sleep(300))
-            Click(cut, "Create and Save");
-        Assert.Equal("/", Location);
+        Assert.Equal("/", Refused(cut, "Create and Save", "Role name already exists"));
         Assert.Single(Find("AttendanceConfiguration", $"{{\"RoleId\":\"{roleId}\"}}"));
     }
 }

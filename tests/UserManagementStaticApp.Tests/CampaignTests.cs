@@ -18,7 +18,7 @@ public class CampaignTests : PageTest
     public void CampaignListSearchesShowsDeletedAndPages()
     {
         var prefix = Unique("Drive");
-        var names = Enumerable.Range(10, 11).Select(i => $"{prefix} {i}").ToList();
+        var names = Enumerable.Range(10, 21).Select(i => $"{prefix} {i}").ToList();
         names.ForEach(name => Add("Campaign", new { CampaignName = name, Active = true }));
         Add("Campaign", new { CampaignName = prefix + " closed", Active = false });
         var cut = Render<Campaign>();
@@ -28,10 +28,14 @@ public class CampaignTests : PageTest
         cut.WaitForAssertion(() => Assert.Equal(names.Take(10), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
         Assert.Equal((true, false), (Hidden(cut, "Previous"), Hidden(cut, "Next")));
         Click(cut, "Next");
-        cut.WaitForAssertion(() => Assert.Equal(names.Skip(10), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.Equal(names.Skip(10).Take(10), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
+        Click(cut, "Next");
+        cut.WaitForAssertion(() => Assert.Equal(names.Skip(20), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
         Assert.Equal((false, true), (Hidden(cut, "Previous"), Hidden(cut, "Next")));
         Click(cut, "Previous");
-        cut.WaitForAssertion(() => Assert.Equal(10, Rows(cut, prefix).Length), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.Equal(names.Skip(10).Take(10), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
+        Click(cut, "Next");
+        cut.WaitForAssertion(() => Assert.Equal(names.Skip(20), Rows(cut, prefix)), TimeSpan.FromSeconds(10));
         Act(cut, () => cut.Find("input[type=checkbox]").Change(true));
         Click(cut, "Search");
         cut.WaitForAssertion(() => Assert.Equal(new[] { prefix + " closed" }, Rows(cut, prefix)), TimeSpan.FromSeconds(10));

@@ -169,6 +169,11 @@ public class SetupPageTests : PageTest
         Choose(cut, "Select user", "Sys", "System Administrator (admin@usermanagement.local)");
         Type(cut, "Enter name", "second");
         Assert.Equal("/", Refused(cut, "Create and Save", "Portal username for given user already exist!"));
+        var other = Unique("Other ");
+        var otherId = Add("PortalUser", new { PortalId = Add("Portal", new { PortalName = other, Active = true }), UserId = AdminId, UserName = "other", Active = true });
+        var edit = Open(typeof(CreatePortalUser), otherId);
+        Choose(edit, "Select portal", portal[..5], portal);
+        Assert.Equal("/", Refused(edit, "Update and Save", "Portal username for given user already exist!"));
         Assert.Single(Find("PortalUser", $"{{\"PortalId\":\"{portalId}\"}}"));
     }
 }

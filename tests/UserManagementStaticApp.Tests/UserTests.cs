@@ -46,7 +46,7 @@ public class UserTests : PageTest
     public void UserListShowsActiveUsersSearchesShowsDeletedAndPages()
     {
         var surname = Unique("Pager");
-        var ids = Enumerable.Range(0, 11).Select(i => Add("User", new { Name = $"Page{i}", Surname = surname, IdNumber = $"{i}", Active = true })).ToList();
+        var ids = Enumerable.Range(0, 21).Select(i => Add("User", new { Name = $"Page{i}", Surname = surname, IdNumber = $"{i}", Active = true })).ToList();
         Add("User", new { Name = "Deleted", Surname = surname, Active = false });
         var cut = Render<User>();
         Shows(cut, "Administrator");
@@ -55,10 +55,14 @@ public class UserTests : PageTest
         cut.WaitForAssertion(() => Assert.Equal(10, cut.FindAll("tr").Count(row => row.TextContent.Contains(surname))), TimeSpan.FromSeconds(10));
         Assert.Equal((true, false), (cut.Find("button[hidden]").TextContent == "Previous", cut.FindAll("button").Single(b => b.TextContent == "Next").HasAttribute("hidden")));
         Click(cut, "Next");
-        cut.WaitForAssertion(() => Assert.Equal("Page10", cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.Equal("Page10", cut.FindAll("tr").First(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
+        Click(cut, "Next");
+        cut.WaitForAssertion(() => Assert.Equal("Page20", cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
         Assert.True(cut.FindAll("button").Single(b => b.TextContent == "Next").HasAttribute("hidden"));
         Click(cut, "Previous");
-        cut.WaitForAssertion(() => Assert.Equal(10, cut.FindAll("tr").Count(row => row.TextContent.Contains(surname))), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => Assert.Equal("Page10", cut.FindAll("tr").First(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
+        Click(cut, "Next");
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tr"), row => row.TextContent.Contains(surname)), TimeSpan.FromSeconds(10));
         Act(cut, () => cut.Find("input[type=checkbox]").Change(true));
         Click(cut, "Search");
         cut.WaitForAssertion(() => Assert.Equal("Deleted", cut.FindAll("tr").Single(row => row.TextContent.Contains(surname)).Children[0].TextContent.Trim()), TimeSpan.FromSeconds(10));
@@ -150,6 +154,18 @@ public class UserTests : PageTest
         Assert.Equal((Agent, Staff), ((string)audit["UserTypeId"]["PreviousValue"], (string)audit["UserTypeId"]["CurrentValue"]));
         Assert.Equal(JTokenType.Null, audit["RoleId"].Type);
         Assert.Equal(JTokenType.Null, audit["CampaignId"].Type);
+    }
+
+    [Fact]
+    public void EditUserOpensAUserWhoseStatusAndTypeAreNoLongerActive()
+    {
+        var id = StoreUser(new Dictionary<string, object>
+        {
+            ["UserStatusId"] = Add("UserStatus", new { Name = "Retired", Active = false }), ["UserTypeId"] = Add("UserType", new { Name = "Contractor", Active = false }),
+        });
+        var cut = Edit(id);
+        cut.WaitForAssertion(() => Assert.Equal("Reports", cut.Find(".select2-choice").TextContent), TimeSpan.FromSeconds(10));
+        Assert.Empty(cut.FindAll(".alert"));
     }
 
     [Fact]

@@ -25,8 +25,10 @@ namespace UserManagementStaticApp.Services
         public async Task Logout()
         {
             AgentName = string.Empty;
+            UserId = string.Empty;
 
             await _localStorageService.RemoveItem(_agentKey);
+            await _localStorageService.RemoveItem(_userIdKey);
         }
 
         public async Task SetAgentName(string agentName)

@@ -42,6 +42,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private AlertDescription notificationAlertDescription;
         private List<AttendanceConfigurationRoleViewModel> attendanceConfigurationRoles = new List<AttendanceConfigurationRoleViewModel>();
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private int pageNo;
         private int pageSize = 10;
         private long totalCount = 0;
@@ -266,8 +267,9 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         }
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !String.IsNullOrEmpty(alertmessage))
+            if (!alertShown && !String.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await Task.Run(() => { notificationAlert.Show(); });
             }
         }

@@ -46,6 +46,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private Blazorise.Alert notificationAlert;
         private Blazorise.AlertDescription notificationAlertDescription;
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private UserManagementStaticApp.ViewModel.AttendanceConfigurationViewModel attendanceConfigurationViewModel = new UserManagementStaticApp.ViewModel.AttendanceConfigurationViewModel();
         private string header = "Create Attendance Configuration";
         private string buttonText = "Create and Save";
@@ -73,7 +74,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
             }
             set
             {
-               attendanceConfigurationViewModel.FreezeTime = value.GetValueOrDefault(TimeSpan.MinValue).TotalHours;
+               attendanceConfigurationViewModel.FreezeTime = value.GetValueOrDefault().TotalHours;
             }
         }
 
@@ -192,7 +193,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                     bodyBuilder.AddAttribute(50, "SelectedValue", attendanceConfigurationViewModel.RoleId);
                     bodyBuilder.AddAttribute(51, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, RoleSearchHandler));
                     bodyBuilder.AddAttribute(52, "Filter", Blazorise.Components.AutocompleteFilter.StartsWith);
-                    bodyBuilder.AddAttribute(53, "Validator", new Action<ValidatorEventArgs>(async e => await IsValidConfigValue(e)));
+                    bodyBuilder.AddAttribute(53, "AsyncValidator", new Func<ValidatorEventArgs, System.Threading.CancellationToken, Task>((e, cancellationToken) => IsValidConfigValue(e)));
                     bodyBuilder.AddAttribute(54, "Placeholder", "Select Role");
                     bodyBuilder.AddAttribute(55, "SelectedText", selectedRoleAutoCompleteText);
                     bodyBuilder.AddAttribute(56, "SelectedTextChanged", EventCallback.Factory.Create<string>(this, value => { selectedRoleAutoCompleteText = value; }));
@@ -379,8 +380,9 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         }
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !string.IsNullOrEmpty(alertmessage))
+            if (!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await Task.Run(() =>
                 {
                     this.notificationAlert.Show();

@@ -22,6 +22,7 @@ namespace UserManagementStaticApp.Pages.Campaign
     {
         private List<CampaignViewModel> campaigns = new List<CampaignViewModel>();
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private int pageSize = 10;
         protected override async Task OnInitializedAsync()
         {
@@ -46,8 +47,9 @@ namespace UserManagementStaticApp.Pages.Campaign
         private bool hideNext;
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !string.IsNullOrEmpty(alertmessage))
+            if (!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await System.Threading.Tasks.Task.Run(() => notificationAlert.Show());
             }
         }
@@ -218,7 +220,7 @@ namespace UserManagementStaticApp.Pages.Campaign
                                 {
                                     buttonBody.OpenComponent<Button>(47);
                                     buttonBody.AddAttribute(48, "Color", Color.Primary);
-                                    buttonBody.AddAttribute(49, "Clicked", EventCallback.Factory.Create(this, () => GetCollection(false)));
+                                    buttonBody.AddAttribute(49, "Clicked", EventCallback.Factory.Create(this, () => { pageNo = 0; return GetCollection(true); }));
                                     buttonBody.AddAttribute(50, "ChildContent", new RenderFragment(button => button.AddContent(51, "Search")));
                                     buttonBody.CloseComponent();
                                 }));

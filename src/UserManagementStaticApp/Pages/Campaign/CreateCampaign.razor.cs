@@ -45,6 +45,7 @@ namespace UserManagementStaticApp.Pages.Campaign
 
         private Alert notificationAlert;
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private AlertDescription notificationAlertDescription;
 
         [Parameter]
@@ -423,8 +424,9 @@ namespace UserManagementStaticApp.Pages.Campaign
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !string.IsNullOrEmpty(alertmessage))
+            if (!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await Task.Run(() => { notificationAlert.Show(); });
             }
         }

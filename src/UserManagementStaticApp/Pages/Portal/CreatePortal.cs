@@ -33,6 +33,7 @@ namespace UserManagementStaticApp.Pages.Portal
 
 
         string alertmessage = string.Empty;
+        bool alertShown;
         PortalViewModel portalViewModel = new PortalViewModel();
         string header = "Create Portal";
         string buttonText = "Create and Save";
@@ -236,6 +237,7 @@ namespace UserManagementStaticApp.Pages.Portal
                 if(AccountService.UserId == null || string.IsNullOrEmpty(AccountService?.UserId))
                 {
                     alertmessage = "User not found";
+                    pageProgressVisible = false;
                     return;
                 }
 
@@ -276,8 +278,9 @@ namespace UserManagementStaticApp.Pages.Portal
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if(firstRender && !string.IsNullOrEmpty(alertmessage))
+            if(!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     notificationAlert.Show();

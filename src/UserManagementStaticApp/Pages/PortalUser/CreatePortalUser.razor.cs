@@ -33,6 +33,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
         #region Fields and Properties
         //Manage Messages
         string alertmessage = string.Empty;
+        bool alertShown;
         #endregion Fields and Properties
         [Inject]
         private NavigationManager NavigationManager { get; set; }
@@ -47,6 +48,8 @@ namespace UserManagementStaticApp.Pages.PortalUser
         string header = "Create Portal User";
         string buttonText = "Create and Save";
         string previousPortalUser = string.Empty;
+        string previousPortalId;
+        string previousUserId;
         Alert notificationAlert;
         AlertDescription notificationAlertDescription;
         bool pageProgressVisible;
@@ -67,6 +70,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
                 {
 
                     alertmessage = "User not found";
+                    pageProgressVisible = false;
                     return;
                 }
                 string searchFilter = "{\"Active\":true}";
@@ -144,6 +148,8 @@ namespace UserManagementStaticApp.Pages.PortalUser
                            .Select(x => x.Text)?
                            .FirstOrDefault();
                             previousPortalUser = data.UserName;
+                            previousPortalId = data.PortalId;
+                            previousUserId = data.UserId;
                         }
                         else
                         {
@@ -161,11 +167,12 @@ namespace UserManagementStaticApp.Pages.PortalUser
         }
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender)
+            if (!alertShown)
             {
 
                 if (!String.IsNullOrEmpty(alertmessage))
                 {
+                    alertShown = true;
                     await Task.Run(() =>
                     {
                         notificationAlert.Show();
@@ -289,7 +296,8 @@ namespace UserManagementStaticApp.Pages.PortalUser
             }
             else if (!string.IsNullOrEmpty(Id))
             {
-                if (!string.Equals(previousPortalUser.Trim().ToLower(), portalUserViewModel.UserName.Trim().ToLower()))
+                if (!string.Equals(previousPortalUser.Trim().ToLower(), portalUserViewModel.UserName.Trim().ToLower())
+                    || portalUserViewModel.PortalId != previousPortalId || portalUserViewModel.UserId != previousUserId)
                 {
                     await SearchPortalUser(e, cancellationToken);
                 }

@@ -23,6 +23,7 @@ namespace UserManagementStaticApp.Pages.Region
     public class CreateRegion : ComponentBase
     {
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private Blazorise.Validations validations;
         RegionViewModel regionViewModel = new RegionViewModel();
         private Blazorise.Alert notificationAlert;
@@ -238,8 +239,9 @@ namespace UserManagementStaticApp.Pages.Region
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !string.IsNullOrEmpty(alertmessage))
+            if (!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
+                alertShown = true;
                 await Task.Run(() => { notificationAlert.Show(); });
             }
         }

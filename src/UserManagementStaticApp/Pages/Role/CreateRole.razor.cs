@@ -30,6 +30,7 @@ namespace UserManagementStaticApp.Pages.Role
         [Inject] private UserManagementApiServiceClient Client { get; set; }
 
         string alertmessage = string.Empty;
+        bool alertShown;
         private RoleViewModel roleViewModel = new RoleViewModel();
         string header = "Create Role";
         string buttonText = "Create and Save";
@@ -59,6 +60,7 @@ namespace UserManagementStaticApp.Pages.Role
                 if (AccountService.UserId == null || string.IsNullOrEmpty(AccountService?.UserId))
                 {
                     alertmessage = "User not found";
+                    pageProgressVisible = false;
                     return;
                 }
                 else
@@ -96,10 +98,13 @@ namespace UserManagementStaticApp.Pages.Role
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender)
+            if (!alertShown)
             {
                 if (!string.IsNullOrEmpty(alertmessage))
+                {
+                    alertShown = true;
                     await Task.Run(() => { notificationAlert.Show(); });
+                }
             }
         }
 

@@ -55,6 +55,7 @@ namespace UserManagementStaticApp.Pages.TeminationReason
         Alert notificationAlert;
         AlertDescription notificationAlertDescription;
         private string alertmessage = string.Empty;
+        private bool alertShown;
         private TerminationReasonViewModel terminationReasonViewModel = new TerminationReasonViewModel();
         private string header = "Create Termination Reason";
         private string buttonText = "Create and Save";
@@ -314,8 +315,9 @@ namespace UserManagementStaticApp.Pages.TeminationReason
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && !string.IsNullOrEmpty(this.alertmessage))
+            if (!alertShown && !string.IsNullOrEmpty(this.alertmessage))
             {
+                alertShown = true;
                 await Task.Run(() => { this.notificationAlert.Show(); });
             }
         }

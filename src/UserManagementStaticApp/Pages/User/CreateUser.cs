@@ -55,6 +55,7 @@ namespace UserManagementStaticApp.Pages.User
         //Page Variables
         DateTime? joinDate = DateTime.Now;
         string alertmessage;
+        bool alertShown;
         DateTime? terminationDate;
         string header = "Create User";
         string buttonText = "Create and Save";
@@ -566,9 +567,12 @@ namespace UserManagementStaticApp.Pages.User
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender)
+            if (!alertShown)
                 if (!string.IsNullOrEmpty(alertmessage))
+                {
+                    alertShown = true;
                     await Task.Run(() => notificationAlert.Show());
+                }
         }
 
         private async Task OnSubmit()
@@ -1222,12 +1226,12 @@ namespace UserManagementStaticApp.Pages.User
 
             if (!string.IsNullOrEmpty(userViewModel.UserStatusId))
             {
-                selectedStatusAutoCompleteText = userStatus.FirstOrDefault(i => i._id == userViewModel.UserStatusId).Name;
+                selectedStatusAutoCompleteText = userStatus.FirstOrDefault(i => i._id == userViewModel.UserStatusId)?.Name;
             }
 
             if (!string.IsNullOrEmpty(userViewModel.UserTypeId))
             {
-                selectedTypeAutoCompleteText = userTypes.FirstOrDefault(i => i._id == userViewModel.UserTypeId).Name;
+                selectedTypeAutoCompleteText = userTypes.FirstOrDefault(i => i._id == userViewModel.UserTypeId)?.Name;
             }
 
             if(userDetails.UserFeatureIds != null)

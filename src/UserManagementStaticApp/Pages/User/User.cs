@@ -43,6 +43,7 @@ namespace UserManagementStaticApp.Pages.User
         private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
 
         private string alertmessage = string.Empty;
+        private bool alertShown;
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<global::Blazorise.Row>(0);
@@ -130,7 +131,7 @@ namespace UserManagementStaticApp.Pages.User
              __builder6.AddAttribute(55, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
                  __builder7.OpenComponent<global::Blazorise.Button>(56);
                  __builder7.AddAttribute(57, "Color", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Blazorise.Color>(global::Blazorise.Color.Primary));
-                 __builder7.AddAttribute(58, "Clicked", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, agrs => GetCollection(false))));
+                 __builder7.AddAttribute(58, "Clicked", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, agrs => { pageNo = 0; return GetCollection(true); })));
                  __builder7.AddAttribute(59, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
                      __builder8.AddContent(60, "Search");
                  }
@@ -344,10 +345,11 @@ namespace UserManagementStaticApp.Pages.User
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender)
+            if (!alertShown)
             {
                 if (!string.IsNullOrEmpty(alertmessage))
                 {
+                    alertShown = true;
                     await Task.Run(() =>
                     {
                         notificationAlert.Show();
