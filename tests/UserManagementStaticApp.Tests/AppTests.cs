@@ -70,6 +70,7 @@ public class AppTests : PageTest
         Assert.Equal("Bad Gateway", Alert(regions));
     }
 
+    /// <summary>Answers every request 502 with a plain-text body, later than at once as a network does, so after the page's first render.</summary>
     private sealed class PlainTextAnswer : HttpMessageHandler
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
