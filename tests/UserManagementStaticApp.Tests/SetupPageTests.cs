@@ -4,7 +4,7 @@ using UserManagementStaticApp.Pages.PortalUser;
 using UserManagementStaticApp.Pages.Region;
 using UserManagementStaticApp.Pages.Role;
 using UserManagementStaticApp.Pages.TerminationReason;
-using UserManagementStaticApp.Pages.TeminationReason;
+using UserManagementStaticApp.Pages.TerminationReason;
 using Campaign = UserManagementStaticApp.Pages.Campaign.CreateCampaign;
 
 namespace UserManagementStaticApp.Tests;

@@ -450,14 +450,14 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private async Task<string> SearchRole(string roleId)
         {
             string searchVal = "{\"Active\":true,\"RoleId\":" + JsonConvert.SerializeObject(roleId ?? string.Empty) + "}";
-            var respose = await Client.SearchWithMongoQueryAsync("AttendanceConfiguration", 1, 1000, searchVal);
-            if (respose.StatusCode != 200)
+            var response = await Client.SearchWithMongoQueryAsync("AttendanceConfiguration", 1, 1000, searchVal);
+            if (response.StatusCode != 200)
             {
-                alertmessage = respose.Result.Message;
+                alertmessage = response.Result.Message;
                 this.notificationAlert.Show();
-                return respose.Result.Message;
+                return response.Result.Message;
             }
-            var data = JsonConvert.DeserializeObject<List<AttendanceConfigurationViewModel>>(respose.Result.Result.ToString());
+            var data = JsonConvert.DeserializeObject<List<AttendanceConfigurationViewModel>>(response.Result.Result.ToString());
             if (data.Any(x => x.RoleId == attendanceConfigurationViewModel.RoleId))
             {
                 uniqueCheck = false;

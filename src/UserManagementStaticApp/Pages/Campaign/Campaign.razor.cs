@@ -84,15 +84,15 @@ namespace UserManagementStaticApp.Pages.Campaign
                     if (campaignList.Any())
                     {
 
-                        foreach (var list in campaignList)
+                        foreach (var item in campaignList)
                         {
                             CampaignViewModel _campaign = new CampaignViewModel
                             {
-                                _id = list._id,
-                                CampaignName = list.CampaignName,
-                                Description = list.Description,
-                                ProviderId=list.ProviderId,
-                                RegionId=list.RegionId,
+                                _id = item._id,
+                                CampaignName = item.CampaignName,
+                                Description = item.Description,
+                                ProviderId=item.ProviderId,
+                                RegionId=item.RegionId,
                             };
                             campaigns.Add(_campaign);
                         }

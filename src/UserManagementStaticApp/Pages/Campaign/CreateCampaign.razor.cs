@@ -398,13 +398,13 @@ namespace UserManagementStaticApp.Pages.Campaign
                     }
                     else
                     {
-                        var Tempdetails = JsonConvert.DeserializeObject<CampaignViewModel>(response.Result.Result.ToString());
-                        if (Tempdetails != null && !string.IsNullOrEmpty(Tempdetails._id))
+                        var campaign = JsonConvert.DeserializeObject<CampaignViewModel>(response.Result.Result.ToString());
+                        if (campaign != null && !string.IsNullOrEmpty(campaign._id))
                         {
-                            campaignDetails = Tempdetails;
-                            previousCampaignName = Tempdetails.CampaignName;
+                            campaignDetails = campaign;
+                            previousCampaignName = campaign.CampaignName;
                             SelectedProvider = providers.Where(x => campaignDetails.ProviderId.Contains(x.Value)).ToList();
-                            selectedRegionAutoCompleteText = regions.Where(i => i.Value == Tempdetails.RegionId).Select(x => x.Text).FirstOrDefault();
+                            selectedRegionAutoCompleteText = regions.Where(i => i.Value == campaign.RegionId).Select(x => x.Text).FirstOrDefault();
                         }
                         else
                         {

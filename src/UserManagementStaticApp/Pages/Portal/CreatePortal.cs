@@ -245,15 +245,15 @@ namespace UserManagementStaticApp.Pages.Portal
                 {
                     header = "Edit Portal";
                     buttonText = "Update and Save";
-                    SwaggerResponse<GetModuleResponse> getModuleResponseSwaggerResponse = await Client.GetModuleAsync("Portal", Id);
-                    if(getModuleResponseSwaggerResponse.StatusCode != 200)
+                    SwaggerResponse<GetModuleResponse> getResponse = await Client.GetModuleAsync("Portal", Id);
+                    if(getResponse.StatusCode != 200)
                     {
-                        alertmessage = getModuleResponseSwaggerResponse.Result.Message;
+                        alertmessage = getResponse.Result.Message;
                         pageProgressVisible = false;
                     }
                     else
                     {
-                        var portal = JsonConvert.DeserializeObject<PortalViewModel>(getModuleResponseSwaggerResponse.Result.Result.ToString());
+                        var portal = JsonConvert.DeserializeObject<PortalViewModel>(getResponse.Result.Result.ToString());
                         if(portal != null && !string.IsNullOrEmpty(portal._id))
                         {
                             portalViewModel = portal;
@@ -364,16 +364,16 @@ namespace UserManagementStaticApp.Pages.Portal
             cancellationToken.ThrowIfCancellationRequested();
             string escapedPortalName = Regex.Escape(portalViewModel.PortalName.Trim()).Replace("/", "\\/");
             string searchQuery = "{\"Active\":true,\"PortalName\":/^" + escapedPortalName + "$/i}";
-            SwaggerResponse<GetModuleListResponse> getModuleListResponseSwaggerResponse = await Client.SearchWithMongoQueryAsync("Portal", 1, 1000, searchQuery);
-            if(getModuleListResponseSwaggerResponse.StatusCode != 200)
+            SwaggerResponse<GetModuleListResponse> searchResponse = await Client.SearchWithMongoQueryAsync("Portal", 1, 1000, searchQuery);
+            if(searchResponse.StatusCode != 200)
             {
-                alertmessage = getModuleListResponseSwaggerResponse.Result.Message;
+                alertmessage = searchResponse.Result.Message;
                 notificationAlert.Show();
             }
             else
             {
-                List<string> PortalNamesNew = JsonConvert.DeserializeObject<List<PortalViewModel>>(getModuleListResponseSwaggerResponse.Result.Result.ToString()).Select(x => x.PortalName.ToLower()).ToList();
-                if(PortalNamesNew.Contains(portalViewModel.PortalName.ToLower()))
+                List<string> portalNames = JsonConvert.DeserializeObject<List<PortalViewModel>>(searchResponse.Result.Result.ToString()).Select(x => x.PortalName.ToLower()).ToList();
+                if(portalNames.Contains(portalViewModel.PortalName.ToLower()))
                 {
                     e.ErrorText = "Portal name already exists.";
                     e.Status = ValidationStatus.Error;

@@ -130,14 +130,14 @@ namespace UserManagementStaticApp.Pages.PortalUser
                     header = "Edit Portal User";
                     buttonText = "Update and Save";
                     pageProgressVisible = true;
-                    var result1 = await Client.GetModuleAsync("PortalUser", Id);
-                    if (result1.StatusCode != 200)
+                    var getResult = await Client.GetModuleAsync("PortalUser", Id);
+                    if (getResult.StatusCode != 200)
                     {
-                        alertmessage = result1.Result.Message;
+                        alertmessage = getResult.Result.Message;
                     }
                     else
                     {
-                        PortalUserViewModel data = JsonConvert.DeserializeObject<PortalUserViewModel>(result1.Result.Result.ToString());
+                        PortalUserViewModel data = JsonConvert.DeserializeObject<PortalUserViewModel>(getResult.Result.Result.ToString());
                         if (data != null && !string.IsNullOrEmpty(data._id))
                         {
                             portalUserViewModel = data;
@@ -323,9 +323,9 @@ namespace UserManagementStaticApp.Pages.PortalUser
                 notificationAlert.Show();
                 return;
             }
-            List<PortalUserViewModel> datas = JsonConvert.DeserializeObject<List<PortalUserViewModel>>(result.Result.Result.ToString());
-            List<string> ids = datas.Select(i => i._id).ToList();
-            if (datas.Any() && !ids.Contains(Id))
+            List<PortalUserViewModel> portalUsers = JsonConvert.DeserializeObject<List<PortalUserViewModel>>(result.Result.Result.ToString());
+            List<string> ids = portalUsers.Select(i => i._id).ToList();
+            if (portalUsers.Any() && !ids.Contains(Id))
             {
                 e.ErrorText = "Portal username for given user already exist!";
                 e.Status = ValidationStatus.Error;

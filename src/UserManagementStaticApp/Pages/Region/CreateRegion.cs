@@ -351,8 +351,8 @@ namespace UserManagementStaticApp.Pages.Region
             else
             {
                 var resultContent = JsonConvert.DeserializeObject<List<RegionViewModel>>(getResponse.Result.Result.ToString());
-                var usernameList = resultContent.Select(x => x.Name.ToLower()).ToList();
-                if (usernameList.Contains(regionViewModel.Name.ToLower()))
+                var regionNames = resultContent.Select(x => x.Name.ToLower()).ToList();
+                if (regionNames.Contains(regionViewModel.Name.ToLower()))
                 {
                     e.ErrorText = "Region name already exists";
                     e.Status = Blazorise.ValidationStatus.Error;

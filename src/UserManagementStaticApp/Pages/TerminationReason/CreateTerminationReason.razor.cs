@@ -20,7 +20,7 @@ using Newtonsoft.Json.Linq;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
-namespace UserManagementStaticApp.Pages.TeminationReason
+namespace UserManagementStaticApp.Pages.TerminationReason
 {
     [Authorize]
     [Route("/TerminationReason/Create")]

@@ -215,7 +215,7 @@ namespace UserManagementStaticApp.Pages.User
                 selectedCampaignAutoCompleteText, value => selectedCampaignAutoCompleteText = value,
                 onInput: OnCampaignInputChanged, validator: IsValidCampaignValue)));
             builder.AddContent(11, Validated(HorizontalField("Join Date", BuildJoinDatePicker), asyncValidator: ValidateJoinDate));
-            builder.AddContent(12, Validated(HorizontalField("Termination Date", BuildTerminationDatePicker), asyncValidator: ValidateTerimationDate));
+            builder.AddContent(12, Validated(HorizontalField("Termination Date", BuildTerminationDatePicker), asyncValidator: ValidateTerminationDate));
             builder.AddContent(13, HorizontalField("Termination Reason", AutocompleteField(terminationReasons, item => item.Name, item => item._id, "Select Termination Reason",
                 userDetails.TerminationReasonId, value => userDetails.TerminationReasonId = value,
                 selectedTerminationReasonAutoCompleteText, value => selectedTerminationReasonAutoCompleteText = value,
@@ -781,8 +781,8 @@ namespace UserManagementStaticApp.Pages.User
             }
             else
             {
-                var serialNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.IdNumber).ToList();
-                if (serialNumbers.Contains(userDetails.IdNumber))
+                var idNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.IdNumber).ToList();
+                if (idNumbers.Contains(userDetails.IdNumber))
                 {
                     e.ErrorText = "ID Number already exists";
                     e.Status = ValidationStatus.Error;
@@ -844,8 +844,8 @@ namespace UserManagementStaticApp.Pages.User
             }
             else
             {
-                var serialNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.AD.ToLower()).ToList();
-                if (serialNumbers.Contains(userDetails.AD.ToLower()))
+                var ads = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.AD.ToLower()).ToList();
+                if (ads.Contains(userDetails.AD.ToLower()))
                 {
                     e.ErrorText = "AD already exists";
                     e.Status = ValidationStatus.Error;
@@ -859,7 +859,7 @@ namespace UserManagementStaticApp.Pages.User
             }
         }
 
-        private async Task ValidateTerimationDate(ValidatorEventArgs e, CancellationToken cancellationToken)
+        private async Task ValidateTerminationDate(ValidatorEventArgs e, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -920,8 +920,8 @@ namespace UserManagementStaticApp.Pages.User
             }
             else
             {
-                var serialNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.EmployeeCode).ToList();
-                if (serialNumbers.Contains(userDetails.EmployeeCode))
+                var employeeCodes = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.EmployeeCode).ToList();
+                if (employeeCodes.Contains(userDetails.EmployeeCode))
                 {
                     e.ErrorText = "Employee Code already exists";
                     e.Status = ValidationStatus.Error;
@@ -1055,12 +1055,12 @@ namespace UserManagementStaticApp.Pages.User
                 return;
             }
 
-            var sites = JsonConvert.DeserializeObject<List<UserFeaturesViewModel>>(_response.Result.Result.ToString());
-            if (sites.Any())
+            var features = JsonConvert.DeserializeObject<List<UserFeaturesViewModel>>(_response.Result.Result.ToString());
+            if (features.Any())
             {
                 userFeatures = new List<SelectViewModel>();
 
-                foreach (var item in sites)
+                foreach (var item in features)
                 {
                     SelectViewModel select = new SelectViewModel
                     {
@@ -1197,9 +1197,8 @@ namespace UserManagementStaticApp.Pages.User
             }
 
 
-            var moduleCampaign = string.Empty;
-            moduleCampaign = "{\"Active\":true,\"_id\":ObjectId(\"" + userViewModel.CampaignId + "\")}";
-            var _response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", 1, 10, moduleCampaign);
+            var campaignQuery = "{\"Active\":true,\"_id\":ObjectId(\"" + userViewModel.CampaignId + "\")}";
+            var _response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", 1, 10, campaignQuery);
 
             if (_response.StatusCode != 200)
             {
