@@ -341,7 +341,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         }
         private async Task OnAdd()
         {
-            NavigationManager.NavigateTo($"/AttendanceConfiguration/Create", false);
+            NavigationManager.NavigateTo("/AttendanceConfiguration/Create", false);
         }
     }
 }

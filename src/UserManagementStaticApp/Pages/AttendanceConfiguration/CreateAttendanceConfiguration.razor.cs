@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace UserManagementStaticApp.Pages.AttendanceConfiguration
 {
     using Blazorise;
@@ -16,9 +14,11 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
     using System.Linq;
     using System.Linq.Expressions;
     using System.Net.Http;
+    using System.Threading;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Components.Rendering;
     using Newtonsoft.Json;
+    using UserManagementStaticApp.Services;
     using UserManagementStaticApp.ViewModel;
 
     [Authorize]
@@ -28,9 +28,9 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
     {
 
         [Inject]
-        private Services.IAccountService AccountService { get; set; }
+        private IAccountService AccountService { get; set; }
         [Inject]
-        private Services.ILocalStorageService LocalStorage { get; set; }
+        private ILocalStorageService LocalStorage { get; set; }
         [Inject]
         private SignOutSessionStateManager SignOutManager { get; set; }
         [Inject]
@@ -43,11 +43,11 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private UserManagementApiServiceClient Client { get; set; }
 
         Validations validations;
-        private Blazorise.Alert notificationAlert;
-        private Blazorise.AlertDescription notificationAlertDescription;
+        private Alert notificationAlert;
+        private AlertDescription notificationAlertDescription;
         private string alertmessage = string.Empty;
         private bool alertShown;
-        private UserManagementStaticApp.ViewModel.AttendanceConfigurationViewModel attendanceConfigurationViewModel = new UserManagementStaticApp.ViewModel.AttendanceConfigurationViewModel();
+        private AttendanceConfigurationViewModel attendanceConfigurationViewModel = new AttendanceConfigurationViewModel();
         private string header = "Create Attendance Configuration";
         private string buttonText = "Create and Save";
         private bool isEdit = false;
@@ -193,7 +193,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                     bodyBuilder.AddAttribute(50, "SelectedValue", attendanceConfigurationViewModel.RoleId);
                     bodyBuilder.AddAttribute(51, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, RoleSearchHandler));
                     bodyBuilder.AddAttribute(52, "Filter", Blazorise.Components.AutocompleteFilter.StartsWith);
-                    bodyBuilder.AddAttribute(53, "AsyncValidator", new Func<ValidatorEventArgs, System.Threading.CancellationToken, Task>((e, cancellationToken) => IsValidConfigValue(e)));
+                    bodyBuilder.AddAttribute(53, "AsyncValidator", new Func<ValidatorEventArgs, CancellationToken, Task>((e, cancellationToken) => IsValidConfigValue(e)));
                     bodyBuilder.AddAttribute(54, "Placeholder", "Select Role");
                     bodyBuilder.AddAttribute(55, "SelectedText", selectedRoleAutoCompleteText);
                     bodyBuilder.AddAttribute(56, "SelectedTextChanged", EventCallback.Factory.Create<string>(this, value => { selectedRoleAutoCompleteText = value; }));
@@ -317,7 +317,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                     await AccountService.Initialize();
                 }
 
-                if (AccountService.UserId == null || (string.IsNullOrEmpty(AccountService?.UserId)))
+                if (AccountService.UserId == null || string.IsNullOrEmpty(AccountService?.UserId))
                 {
                     alertmessage = "User not found";
                     pageProgressVisible = false;
@@ -356,7 +356,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                     }
                     else
                     {
-                        var data = JsonConvert.DeserializeObject<UserManagementStaticApp.ViewModel.AttendanceConfigurationViewModel>(response.Result.Result.ToString());
+                        var data = JsonConvert.DeserializeObject<AttendanceConfigurationViewModel>(response.Result.Result.ToString());
                         if (data != null && !String.IsNullOrEmpty(data._id))
                         {
                             attendanceConfigurationViewModel = data;
@@ -432,7 +432,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                         return;
                     }
 
-                    NavigationManager.NavigateTo($"/AttendanceConfiguration", false);
+                    NavigationManager.NavigateTo("/AttendanceConfiguration", false);
                 }
             }
             catch (Exception ex)
@@ -444,7 +444,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         }
         private async Task OnBack()
         {
-            NavigationManager.NavigateTo($"/AttendanceConfiguration", false);
+            NavigationManager.NavigateTo("/AttendanceConfiguration", false);
         }
 
         private async Task<string> SearchRole(string roleId)
@@ -529,4 +529,3 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         }
     }
 }
-#pragma warning restore 1591

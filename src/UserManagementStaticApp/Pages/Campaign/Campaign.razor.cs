@@ -50,7 +50,7 @@ namespace UserManagementStaticApp.Pages.Campaign
             if (!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
                 alertShown = true;
-                await System.Threading.Tasks.Task.Run(() => notificationAlert.Show());
+                await Task.Run(() => notificationAlert.Show());
             }
         }
         private async Task GetCollection(bool isNext)
@@ -60,7 +60,7 @@ namespace UserManagementStaticApp.Pages.Campaign
                 if (isNext)
                     pageNo++;
                 else
-                    pageNo = pageNo > 1 ? --pageNo : pageNo;
+                    pageNo = pageNo > 1 ? pageNo - 1 : pageNo;
 
                 campaigns = new List<CampaignViewModel>();
                 pageProgressVisible = true;

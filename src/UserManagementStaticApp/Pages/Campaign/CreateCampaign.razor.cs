@@ -105,7 +105,7 @@ namespace UserManagementStaticApp.Pages.Campaign
                             headerBuilder.AddAttribute(20, "ChildContent", (RenderFragment)(titleBuilder =>
                             {
                                 titleBuilder.OpenComponent<Button>(21);
-                                titleBuilder.AddAttribute(22, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnBack)));
+                                titleBuilder.AddAttribute(22, "Clicked", EventCallback.Factory.Create(this, OnBack));
                                 titleBuilder.AddAttribute(23, "Style", "float: right;");
                                 titleBuilder.AddAttribute(24, "Color", Color.Success);
                                 titleBuilder.AddAttribute(25, "ChildContent", (RenderFragment)(buttonBuilder =>
@@ -250,11 +250,11 @@ namespace UserManagementStaticApp.Pages.Campaign
                                 fieldBuilder.AddAttribute(97, "ChildContent", (RenderFragment)(fieldBodyBuilder =>
                                 {
                                     fieldBodyBuilder.OpenComponent<Autocomplete<SelectViewModel, string>>(98);
-                                    fieldBodyBuilder.AddAttribute(99, "Data", (IEnumerable<SelectViewModel>)regions);
+                                    fieldBodyBuilder.AddAttribute(99, "Data", regions);
                                     fieldBodyBuilder.AddAttribute(100, "TextField", new Func<SelectViewModel, string>(item => item.Text));
                                     fieldBodyBuilder.AddAttribute(101, "ValueField", new Func<SelectViewModel, string>(item => item.Value));
                                     fieldBodyBuilder.AddAttribute(102, "SelectedValue", campaignDetails.RegionId);
-                                    fieldBodyBuilder.AddAttribute(103, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, new Action<string>(RegionSearchHandler)));
+                                    fieldBodyBuilder.AddAttribute(103, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, RegionSearchHandler));
                                     fieldBodyBuilder.AddAttribute(104, "Filter", AutocompleteFilter.StartsWith);
                                     fieldBodyBuilder.AddAttribute(105, "Placeholder", "Select region");
                                     fieldBodyBuilder.AddAttribute(106, "SelectedText", selectedRegionAutoCompleteText);
@@ -270,7 +270,7 @@ namespace UserManagementStaticApp.Pages.Campaign
 
                             bodyBuilder.OpenComponent<Button>(108);
                             bodyBuilder.AddAttribute(109, "Color", Color.Success);
-                            bodyBuilder.AddAttribute(110, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnSubmit)));
+                            bodyBuilder.AddAttribute(110, "Clicked", EventCallback.Factory.Create(this, OnSubmit));
                             bodyBuilder.AddAttribute(111, "ChildContent", (RenderFragment)(buttonBuilder =>
                             {
                                 buttonBuilder.AddContent(112, buttonText);
@@ -522,7 +522,7 @@ namespace UserManagementStaticApp.Pages.Campaign
             cancellationToken.ThrowIfCancellationRequested();
             string filter = "\"Active\":true,";
             filter += "\"CampaignName\":/^" + Regex.Escape(campaignDetails.CampaignName.Trim()).Replace("/", "\\/") + "$/i";
-            filter = @"{" + filter + "}";
+            filter = "{" + filter + "}";
             var campaignResponse = await Client.SearchWithMongoQueryAsync("Campaign", 1, 1000, filter);
             if (campaignResponse.StatusCode != 200)
             {

@@ -21,14 +21,14 @@ namespace UserManagementStaticApp.Pages.Portal
     [Authorize]
     [Route("/Portal/Create")]
     [Route("/Portal/Edit/{Id}")]
-    public class CreatePortal : Microsoft.AspNetCore.Components.ComponentBase
+    public class CreatePortal : ComponentBase
     {
         [Inject] IAccountService AccountService { get; set; }
         [Inject] ILocalStorageService LocalStorage { get; set; }
         [Inject] SignOutSessionStateManager SignOutManager { get; set; }
-        [Inject] Microsoft.AspNetCore.Components.NavigationManager Navigation { get; set; }
-        [Inject] Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider AuthenticationStateProvider { get; set; }
-        [Inject] Microsoft.AspNetCore.Components.NavigationManager NavigationManager { get; set; }
+        [Inject] NavigationManager Navigation { get; set; }
+        [Inject] AuthenticationStateProvider AuthenticationStateProvider { get; set; }
+        [Inject] NavigationManager NavigationManager { get; set; }
         [Inject] UserManagementApiServiceClient Client { get; set; }
 
 
@@ -40,7 +40,7 @@ namespace UserManagementStaticApp.Pages.Portal
         int pageSize = 10;
         string previousPortalName = string.Empty;
 
-        Blazorise.Validations validations;
+        Validations validations;
         Alert notificationAlert;
         AlertDescription notificationAlertDescription;
 
@@ -179,7 +179,7 @@ namespace UserManagementStaticApp.Pages.Portal
                                 }));
                                 validationsBuilder.CloseComponent();
                             }));
-                            bodyBuilder.AddComponentReferenceCapture(102, value => validations = (Blazorise.Validations)value);
+                            bodyBuilder.AddComponentReferenceCapture(102, value => validations = (Validations)value);
                             bodyBuilder.CloseComponent();
                             bodyBuilder.AddMarkupContent(103, "\n                    ");
                             bodyBuilder.OpenComponent<Button>(104);
@@ -225,7 +225,7 @@ namespace UserManagementStaticApp.Pages.Portal
             builder.CloseComponent();
         }
 
-        protected override async System.Threading.Tasks.Task OnInitializedAsync()
+        protected override async Task OnInitializedAsync()
         {
             try
             {
@@ -281,7 +281,7 @@ namespace UserManagementStaticApp.Pages.Portal
             if(!alertShown && !string.IsNullOrEmpty(alertmessage))
             {
                 alertShown = true;
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     notificationAlert.Show();
                 });

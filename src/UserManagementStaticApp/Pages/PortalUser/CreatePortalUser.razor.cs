@@ -39,7 +39,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
         private NavigationManager NavigationManager { get; set; }
         [Inject]
         private UserManagementApiServiceClient Client { get; set; }
-        Blazorise.Validations validations;
+        Validations validations;
         PortalUserViewModel portalUserViewModel = new PortalUserViewModel();
         List<SelectViewModel> portals;
         List<SelectViewModel> users;
@@ -241,7 +241,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
             {
                 e.Status = ValidationStatus.Error;
 
-                e.ErrorText = $"Select Portal";
+                e.ErrorText = "Select Portal";
             }
             else
             {
@@ -256,7 +256,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
             {
                 e.Status = ValidationStatus.Error;
 
-                e.ErrorText = $"Select User";
+                e.ErrorText = "Select User";
             }
             else
             {

@@ -1,6 +1,8 @@
+using Blazorise;
 using Blazorise.SpinKit;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Newtonsoft.Json;
@@ -24,10 +26,10 @@ namespace UserManagementStaticApp.Pages.Region
     {
         private string alertmessage = string.Empty;
         private bool alertShown;
-        private Blazorise.Validations validations;
+        private Validations validations;
         RegionViewModel regionViewModel = new RegionViewModel();
-        private Blazorise.Alert notificationAlert;
-        private Blazorise.AlertDescription notificationAlertDescription;
+        private Alert notificationAlert;
+        private AlertDescription notificationAlertDescription;
         private bool pageProgressVisible;
         private string header = "Create Region";
         private string buttonText = "Create and Save";
@@ -38,7 +40,7 @@ namespace UserManagementStaticApp.Pages.Region
         [Inject] private ILocalStorageService LocalStorage { get; set; }
         [Inject] private SignOutSessionStateManager SignOutManager { get; set; }
         [Inject] private NavigationManager Navigation { get; set; }
-        [Inject] private Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider AuthenticationStateProvider { get; set; }
+        [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
         [Inject] private NavigationManager NavigationManager { get; set; }
         [Inject] private UserManagementApiServiceClient Client { get; set; }
         [Parameter]
@@ -46,10 +48,10 @@ namespace UserManagementStaticApp.Pages.Region
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            builder.OpenComponent<Blazorise.Row>(0);
+            builder.OpenComponent<Row>(0);
             builder.AddAttribute(1, "ChildContent", (RenderFragment)(rowBuilder =>
             {
-                rowBuilder.OpenComponent<Blazorise.Column>(2);
+                rowBuilder.OpenComponent<Column>(2);
                 rowBuilder.AddAttribute(3, "ChildContent", (RenderFragment)(columnBuilder =>
                 {
                     if (pageProgressVisible)
@@ -66,27 +68,27 @@ namespace UserManagementStaticApp.Pages.Region
                         return;
                     }
 
-                    columnBuilder.OpenComponent<Blazorise.Card>(11);
-                    columnBuilder.AddAttribute(12, "Margin", Blazorise.Margin.Is4.OnY);
+                    columnBuilder.OpenComponent<Card>(11);
+                    columnBuilder.AddAttribute(12, "Margin", Margin.Is4.OnY);
                     columnBuilder.AddAttribute(13, "ChildContent", (RenderFragment)(cardBuilder =>
                     {
-                        cardBuilder.OpenComponent<Blazorise.CardHeader>(14);
+                        cardBuilder.OpenComponent<CardHeader>(14);
                         cardBuilder.AddAttribute(15, "ChildContent", (RenderFragment)(headerBuilder =>
                         {
-                            headerBuilder.OpenComponent<Blazorise.CardTitle>(16);
+                            headerBuilder.OpenComponent<CardTitle>(16);
                             headerBuilder.AddAttribute(17, "ChildContent", (RenderFragment)(titleBuilder =>
                             {
                                 titleBuilder.AddContent(18, header);
                             }));
                             headerBuilder.CloseComponent();
                             headerBuilder.AddMarkupContent(19, "\n                    ");
-                            headerBuilder.OpenComponent<Blazorise.CardTitle>(20);
+                            headerBuilder.OpenComponent<CardTitle>(20);
                             headerBuilder.AddAttribute(21, "ChildContent", (RenderFragment)(titleBuilder =>
                             {
-                                titleBuilder.OpenComponent<Blazorise.Button>(22);
-                                titleBuilder.AddAttribute(23, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnBack)));
+                                titleBuilder.OpenComponent<Button>(22);
+                                titleBuilder.AddAttribute(23, "Clicked", EventCallback.Factory.Create(this, OnBack));
                                 titleBuilder.AddAttribute(24, "Style", "float: right;");
-                                titleBuilder.AddAttribute(25, "Color", Blazorise.Color.Success);
+                                titleBuilder.AddAttribute(25, "Color", Color.Success);
                                 titleBuilder.AddAttribute(26, "ChildContent", (RenderFragment)(buttonBuilder =>
                                 {
                                     buttonBuilder.AddContent(27, "Back");
@@ -97,35 +99,35 @@ namespace UserManagementStaticApp.Pages.Region
                         }));
                         cardBuilder.CloseComponent();
                         cardBuilder.AddMarkupContent(28, "\n                ");
-                        cardBuilder.OpenComponent<Blazorise.CardBody>(29);
+                        cardBuilder.OpenComponent<CardBody>(29);
                         cardBuilder.AddAttribute(30, "ChildContent", (RenderFragment)(bodyBuilder =>
                         {
-                            bodyBuilder.OpenComponent<Blazorise.Validations>(31);
-                            bodyBuilder.AddAttribute(32, "Mode", Blazorise.ValidationMode.Auto);
+                            bodyBuilder.OpenComponent<Validations>(31);
+                            bodyBuilder.AddAttribute(32, "Mode", ValidationMode.Auto);
                             bodyBuilder.AddAttribute(33, "ValidateOnLoad", false);
                             bodyBuilder.AddAttribute(34, "ChildContent", (RenderFragment)(validationsBuilder =>
                             {
-                                validationsBuilder.OpenComponent<Blazorise.Validation>(35);
-                                validationsBuilder.AddAttribute(36, "AsyncValidator", new Func<Blazorise.ValidatorEventArgs, CancellationToken, Task>(ValidateRegion));
+                                validationsBuilder.OpenComponent<Validation>(35);
+                                validationsBuilder.AddAttribute(36, "AsyncValidator", new Func<ValidatorEventArgs, CancellationToken, Task>(ValidateRegion));
                                 validationsBuilder.AddAttribute(37, "ChildContent", (RenderFragment)(validationBuilder =>
                                 {
-                                    validationBuilder.OpenComponent<Blazorise.Field>(38);
+                                    validationBuilder.OpenComponent<Field>(38);
                                     validationBuilder.AddAttribute(39, "Horizontal", true);
                                     validationBuilder.AddAttribute(40, "ChildContent", (RenderFragment)(fieldBuilder =>
                                     {
-                                        fieldBuilder.OpenComponent<Blazorise.FieldLabel>(41);
-                                        fieldBuilder.AddAttribute(42, "ColumnSize", Blazorise.ColumnSize.IsFull.OnTablet.Is2.OnDesktop);
+                                        fieldBuilder.OpenComponent<FieldLabel>(41);
+                                        fieldBuilder.AddAttribute(42, "ColumnSize", ColumnSize.IsFull.OnTablet.Is2.OnDesktop);
                                         fieldBuilder.AddAttribute(43, "ChildContent", (RenderFragment)(labelBuilder =>
                                         {
                                             labelBuilder.AddContent(44, "Region Name");
                                         }));
                                         fieldBuilder.CloseComponent();
                                         fieldBuilder.AddMarkupContent(45, "\n                                ");
-                                        fieldBuilder.OpenComponent<Blazorise.FieldBody>(46);
-                                        fieldBuilder.AddAttribute(47, "ColumnSize", Blazorise.ColumnSize.IsFull.OnTablet.Is10.OnDesktop);
+                                        fieldBuilder.OpenComponent<FieldBody>(46);
+                                        fieldBuilder.AddAttribute(47, "ColumnSize", ColumnSize.IsFull.OnTablet.Is10.OnDesktop);
                                         fieldBuilder.AddAttribute(48, "ChildContent", (RenderFragment)(fieldBodyBuilder =>
                                         {
-                                            fieldBodyBuilder.OpenComponent<Blazorise.TextEdit>(49);
+                                            fieldBodyBuilder.OpenComponent<TextEdit>(49);
                                             fieldBodyBuilder.AddAttribute(50, "Autofocus", true);
                                             fieldBodyBuilder.AddAttribute(51, "Placeholder", "Enter region name");
                                             fieldBodyBuilder.AddAttribute(52, "Text", regionViewModel.Name);
@@ -133,7 +135,7 @@ namespace UserManagementStaticApp.Pages.Region
                                             fieldBodyBuilder.AddAttribute(54, "TextExpression", (Expression<Func<string>>)(() => regionViewModel.Name));
                                             fieldBodyBuilder.AddAttribute(55, "Feedback", (RenderFragment)(feedbackBuilder =>
                                             {
-                                                feedbackBuilder.OpenComponent<Blazorise.ValidationError>(56);
+                                                feedbackBuilder.OpenComponent<ValidationError>(56);
                                                 feedbackBuilder.CloseComponent();
                                             }));
                                             fieldBodyBuilder.CloseComponent();
@@ -144,12 +146,12 @@ namespace UserManagementStaticApp.Pages.Region
                                 }));
                                 validationsBuilder.CloseComponent();
                             }));
-                            bodyBuilder.AddComponentReferenceCapture(57, value => validations = (Blazorise.Validations)value);
+                            bodyBuilder.AddComponentReferenceCapture(57, value => validations = (Validations)value);
                             bodyBuilder.CloseComponent();
                             bodyBuilder.AddMarkupContent(58, "\n                    ");
-                            bodyBuilder.OpenComponent<Blazorise.Button>(59);
-                            bodyBuilder.AddAttribute(60, "Color", Blazorise.Color.Success);
-                            bodyBuilder.AddAttribute(61, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnSubmit)));
+                            bodyBuilder.OpenComponent<Button>(59);
+                            bodyBuilder.AddAttribute(60, "Color", Color.Success);
+                            bodyBuilder.AddAttribute(61, "Clicked", EventCallback.Factory.Create(this, OnSubmit));
                             bodyBuilder.AddAttribute(62, "ChildContent", (RenderFragment)(buttonBuilder =>
                             {
                                 buttonBuilder.AddContent(63, buttonText);
@@ -164,29 +166,29 @@ namespace UserManagementStaticApp.Pages.Region
             }));
             builder.CloseComponent();
             builder.AddMarkupContent(64, "\n\n");
-            builder.OpenComponent<Blazorise.Alert>(65);
-            builder.AddAttribute(66, "Color", Blazorise.Color.Danger);
+            builder.OpenComponent<Alert>(65);
+            builder.AddAttribute(66, "Color", Color.Danger);
             builder.AddAttribute(67, "ChildContent", (RenderFragment)(alertBuilder =>
             {
-                alertBuilder.OpenComponent<Blazorise.AlertDescription>(68);
+                alertBuilder.OpenComponent<AlertDescription>(68);
                 alertBuilder.AddAttribute(69, "ChildContent", (RenderFragment)(descriptionBuilder =>
                 {
                     descriptionBuilder.AddMarkupContent(70, "\n        An Error Occurred\n    ");
                 }));
-                alertBuilder.AddComponentReferenceCapture(71, value => notificationAlertDescription = (Blazorise.AlertDescription)value);
+                alertBuilder.AddComponentReferenceCapture(71, value => notificationAlertDescription = (AlertDescription)value);
                 alertBuilder.CloseComponent();
                 alertBuilder.AddMarkupContent(72, "\n    ");
-                alertBuilder.OpenComponent<Blazorise.AlertMessage>(73);
+                alertBuilder.OpenComponent<AlertMessage>(73);
                 alertBuilder.AddAttribute(74, "ChildContent", (RenderFragment)(messageBuilder =>
                 {
                     messageBuilder.AddContent(75, alertmessage);
                 }));
                 alertBuilder.CloseComponent();
                 alertBuilder.AddMarkupContent(76, "\n    ");
-                alertBuilder.OpenComponent<Blazorise.CloseButton>(77);
+                alertBuilder.OpenComponent<CloseButton>(77);
                 alertBuilder.CloseComponent();
             }));
-            builder.AddComponentReferenceCapture(78, value => notificationAlert = (Blazorise.Alert)value);
+            builder.AddComponentReferenceCapture(78, value => notificationAlert = (Alert)value);
             builder.CloseComponent();
         }
 
@@ -309,13 +311,13 @@ namespace UserManagementStaticApp.Pages.Region
             NavigationManager.NavigateTo("/Region", forceLoad: false);
         }
 
-        async Task ValidateRegion(Blazorise.ValidatorEventArgs e, CancellationToken cancellationToken)
+        async Task ValidateRegion(ValidatorEventArgs e, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (string.IsNullOrEmpty(Convert.ToString(e.Value)))
             {
                 e.ErrorText = "Enter region name";
-                e.Status = Blazorise.ValidationStatus.Error;
+                e.Status = ValidationStatus.Error;
             }
             else
             {
@@ -337,7 +339,7 @@ namespace UserManagementStaticApp.Pages.Region
             }
         }
 
-        async Task SearchRegion(Blazorise.ValidatorEventArgs e, CancellationToken cancellationToken)
+        async Task SearchRegion(ValidatorEventArgs e, CancellationToken cancellationToken)
         {
             string escapedName = Regex.Escape(regionViewModel.Name.Trim()).Replace("/", "\\/");
             string filter = "{\"Active\":true,\"Name\":/^" + escapedName + "$/i}";
@@ -355,7 +357,7 @@ namespace UserManagementStaticApp.Pages.Region
                 if (regionNames.Contains(regionViewModel.Name.ToLower()))
                 {
                     e.ErrorText = "Region name already exists";
-                    e.Status = Blazorise.ValidationStatus.Error;
+                    e.Status = ValidationStatus.Error;
                     uniqueCheck = false;
                 }
                 else

@@ -122,7 +122,7 @@ namespace UserManagementStaticApp.Pages.Role
                     if (!string.IsNullOrEmpty(Id))
                     {
                         roleViewModel.UpdatedBy = AccountService.UserId;
-                        roleViewModel.UpdatedDate = System.DateTime.Now;
+                        roleViewModel.UpdatedDate = DateTime.Now;
                         IDictionary<string, object> parameters = roleViewModel.GetType().GetProperties().ToDictionary(prop => prop.Name, prop => prop.GetValue(roleViewModel, null));
                         pageProgressVisible = true;
                         var response = await Client.UpdateModuleCollectionAsync("Role", Id, parameters);
@@ -140,7 +140,7 @@ namespace UserManagementStaticApp.Pages.Role
                     else
                     {
                         roleViewModel.CreatedBy = AccountService.UserId;
-                        roleViewModel.CreateDate = System.DateTime.Now;
+                        roleViewModel.CreateDate = DateTime.Now;
                         IDictionary<string, object> parameters = roleViewModel.GetType().GetProperties().ToDictionary(prop => prop.Name, prop => prop.GetValue(roleViewModel, null));
                         pageProgressVisible = true;
                         var save = await Client.CreateModuleCollectionAsync("Role", parameters);

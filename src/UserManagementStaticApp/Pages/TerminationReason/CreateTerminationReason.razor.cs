@@ -104,7 +104,7 @@ namespace UserManagementStaticApp.Pages.TerminationReason
                             cardHeader.AddAttribute(21, "ChildContent", new RenderFragment(title =>
                             {
                                 title.OpenComponent<Button>(22);
-                                title.AddAttribute(23, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnBack)));
+                                title.AddAttribute(23, "Clicked", EventCallback.Factory.Create(this, OnBack));
                                 title.AddAttribute(24, "Style", "float: right;");
                                 title.AddAttribute(25, "Color", Color.Success);
                                 title.AddAttribute(26, "ChildContent", new RenderFragment(button =>
@@ -174,7 +174,7 @@ namespace UserManagementStaticApp.Pages.TerminationReason
 
                             cardBody.OpenComponent<Button>(82);
                             cardBody.AddAttribute(83, "Color", Color.Success);
-                            cardBody.AddAttribute(84, "Clicked", EventCallback.Factory.Create(this, new Func<Task>(OnSubmit)));
+                            cardBody.AddAttribute(84, "Clicked", EventCallback.Factory.Create(this, OnSubmit));
                             cardBody.AddAttribute(85, "ChildContent", new RenderFragment(button =>
                             {
                                 button.AddContent(86, buttonText);
@@ -340,7 +340,7 @@ namespace UserManagementStaticApp.Pages.TerminationReason
 
                         var keyValuePairs = terminationReasonViewModel.GetType()
                                           .GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                                          .ToDictionary(prop => prop.Name, prop => (object)prop.GetValue(terminationReasonViewModel));
+                                          .ToDictionary(prop => prop.Name, prop => prop.GetValue(terminationReasonViewModel));
 
                         var response = await Client.UpdateModuleCollectionAsync("TerminationReason", this.Id, keyValuePairs);
                         if (response.StatusCode != 200)
@@ -357,7 +357,7 @@ namespace UserManagementStaticApp.Pages.TerminationReason
 
                         var keyValuePairs = terminationReasonViewModel.GetType()
                                           .GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                                          .ToDictionary(prop => prop.Name, prop => (object)prop.GetValue(terminationReasonViewModel));
+                                          .ToDictionary(prop => prop.Name, prop => prop.GetValue(terminationReasonViewModel));
 
                         var response = await Client.CreateModuleCollectionAsync("TerminationReason", keyValuePairs);
                         if (response.StatusCode != 200)

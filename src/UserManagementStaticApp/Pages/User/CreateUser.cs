@@ -59,10 +59,10 @@ namespace UserManagementStaticApp.Pages.User
         DateTime? terminationDate;
         string header = "Create User";
         string buttonText = "Create and Save";
-        Blazorise.Validations validations;
+        Validations validations;
         UserViewModel userDetails = new UserViewModel();
-        Blazorise.Alert notificationAlert;
-        Blazorise.AlertDescription notificationAlertDescription;
+        Alert notificationAlert;
+        AlertDescription notificationAlertDescription;
         string previousUserTypeId = string.Empty;
         string idNumberRegEx = "";
         bool pageProgressVisible = false;
@@ -535,7 +535,7 @@ namespace UserManagementStaticApp.Pages.User
                     else
                     {
                         var userViewModel = JsonConvert.DeserializeObject<UserViewModel>(_response.Result.Result.ToString());
-                        if ((userViewModel != null) && (!string.IsNullOrEmpty(userViewModel._id)))
+                        if (userViewModel != null && !string.IsNullOrEmpty(userViewModel._id))
                         {
                             userDetails = userViewModel;
 
@@ -579,7 +579,7 @@ namespace UserManagementStaticApp.Pages.User
         {
             try
             {
-                if (((validations.ValidateAll()) && uniqueIdNumberCheck) && uniqueADCheck && uniqueEmployeeCodeCheck)
+                if (validations.ValidateAll() && uniqueIdNumberCheck && uniqueADCheck && uniqueEmployeeCodeCheck)
                 {
                     validations.ClearAll();
                     pageProgressVisible = true;
@@ -589,13 +589,13 @@ namespace UserManagementStaticApp.Pages.User
 
                     SwaggerResponse<GenericResponse> response;
 
-                    var terminated = userDetails.TerminationDate.HasValue ? true : false;
+                    var terminated = userDetails.TerminationDate.HasValue;
                     userDetails.UserFeatureIds = SelectedUserFeatures.Select(x => x.Value).ToList();
                     userDetails.Name = !string.IsNullOrEmpty(userDetails.Name) && !string.IsNullOrWhiteSpace(userDetails.Name) ? userDetails.Name.Trim() : string.Empty;
                     userDetails.Surname = !string.IsNullOrEmpty(userDetails.Surname) && !string.IsNullOrWhiteSpace(userDetails.Surname) ? userDetails.Surname.Trim() : string.Empty;
                     userDetails.JobTitle = !string.IsNullOrEmpty(userDetails.JobTitle) && !string.IsNullOrWhiteSpace(userDetails.JobTitle) ? userDetails.JobTitle.Trim() : string.Empty;
                     userDetails.ExternalAD = !string.IsNullOrEmpty(userDetails.ExternalAD) && !string.IsNullOrWhiteSpace(userDetails.ExternalAD) ? userDetails.ExternalAD.Trim() : string.Empty;
-                    userDetails.Active = terminated ? false : true;
+                    userDetails.Active = !terminated;
 
                     if (!terminated)
                     {
@@ -1013,15 +1013,13 @@ namespace UserManagementStaticApp.Pages.User
 
         private async Task OnCampaignInputChanged(ChangeEventArgs changeEventArgs)
         {
-            if ((changeEventArgs.Value != null))
+            if (changeEventArgs.Value != null)
             {
-                string searchString = (changeEventArgs.Value).ToString();
+                string searchString = changeEventArgs.Value.ToString();
 
-                if (!string.IsNullOrEmpty(searchString) && (searchString.Length > 1))
+                if (!string.IsNullOrEmpty(searchString) && searchString.Length > 1)
                 {
-                    string SearchQuery = string.Empty;
-
-                    SearchQuery = "{\"Active\":true,\"CampaignName\":/^" + EscapeQueryValue(searchString) + "/i}";
+                    string SearchQuery = "{\"Active\":true,\"CampaignName\":/^" + EscapeQueryValue(searchString) + "/i}";
 
                     var response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", 1, 10, SearchQuery);
 
@@ -1128,15 +1126,13 @@ namespace UserManagementStaticApp.Pages.User
 
         private async Task<string> LoadOtherCollections(string CollectionName, string SearchField, object SearchValue)
         {
-            if ((SearchValue != null))
+            if (SearchValue != null)
             {
-                string searchString = (SearchValue).ToString();
+                string searchString = SearchValue.ToString();
 
-                if (!string.IsNullOrEmpty(searchString) && (searchString.Length > 1))
+                if (!string.IsNullOrEmpty(searchString) && searchString.Length > 1)
                 {
-                    string SearchQuery = string.Empty;
-
-                    SearchQuery = "{\"Active\":true,\"" + SearchField + "\":/^" + EscapeQueryValue(searchString) + "/i}";
+                    string SearchQuery = "{\"Active\":true,\"" + SearchField + "\":/^" + EscapeQueryValue(searchString) + "/i}";
 
                     var response = await Client.SearchWithMongoQueryAsync(CollectionName, 1, 10, SearchQuery);
 

@@ -313,7 +313,7 @@ namespace UserManagementStaticApp.Pages.User
         }
         private async Task OnAddUser()
         {
-            NavigationManager.NavigateTo($"/User/Create", false);
+            NavigationManager.NavigateTo("/User/Create", false);
         }
 
 
