@@ -11,6 +11,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
     using Microsoft.JSInterop;
     using Blazorise;
     using UserManagementStaticApp;
+    using UserManagementStaticApp.Helper;
     using UserManagementStaticApp.Shared;
     using UserManagementStaticApp.ViewModel;
     using Newtonsoft.Json;
@@ -43,7 +44,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private string alertmessage = string.Empty;
         private bool alertShown;
         private int pageNo;
-        private int pageSize = 10;
+        private int pageSize = Constants.DefaultPageSize;
         private long totalCount = 0;
         private bool pageProgressVisible = false;
         private bool hidePrevious = false;

@@ -18,6 +18,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Components.Rendering;
     using Newtonsoft.Json;
+    using UserManagementStaticApp.Helper;
     using UserManagementStaticApp.Services;
     using UserManagementStaticApp.ViewModel;
 
@@ -325,7 +326,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
                 }
 
                 string searchVal = "{\"Active\":true}";
-                var roleResp = await Client.SearchWithMongoQueryAsync("Role",1, 1000, searchVal);
+                var roleResp = await Client.SearchWithMongoQueryAsync("Role", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchVal);
                 pageProgressVisible = false;
                 if (roleResp.StatusCode != 200)
                 {
@@ -450,7 +451,7 @@ namespace UserManagementStaticApp.Pages.AttendanceConfiguration
         private async Task<string> SearchRole(string roleId)
         {
             string searchVal = "{\"Active\":true,\"RoleId\":" + JsonConvert.SerializeObject(roleId ?? string.Empty) + "}";
-            var response = await Client.SearchWithMongoQueryAsync("AttendanceConfiguration", 1, 1000, searchVal);
+            var response = await Client.SearchWithMongoQueryAsync("AttendanceConfiguration", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchVal);
             if (response.StatusCode != 200)
             {
                 alertmessage = response.Result.Message;

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -23,7 +24,7 @@ namespace UserManagementStaticApp.Pages.Campaign
         private List<CampaignViewModel> campaigns = new List<CampaignViewModel>();
         private string alertmessage = string.Empty;
         private bool alertShown;
-        private int pageSize = 10;
+        private int pageSize = Constants.DefaultPageSize;
         protected override async Task OnInitializedAsync()
         {
             if (string.IsNullOrEmpty(AccountService?.UserId))

@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -331,7 +332,7 @@ namespace UserManagementStaticApp.Pages.Campaign
 
                 providers = new List<SelectViewModel>();
                 string searchFilter = "{\"Active\":true}";
-                var providerResponse = await Client.SearchWithMongoQueryAsync("Provider", 1, 1000, searchFilter);
+                var providerResponse = await Client.SearchWithMongoQueryAsync("Provider", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchFilter);
                 if (providerResponse.StatusCode != 200)
                 {
                     alertmessage = providerResponse.Result.Message;
@@ -360,7 +361,7 @@ namespace UserManagementStaticApp.Pages.Campaign
                 }
 
                 regions = new List<SelectViewModel>();
-                var regionResponse = await Client.SearchWithMongoQueryAsync("Region", 1, 1000, searchFilter);
+                var regionResponse = await Client.SearchWithMongoQueryAsync("Region", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchFilter);
                 if (regionResponse.StatusCode != 200)
                 {
                     alertmessage = regionResponse.Result.Message;
@@ -523,7 +524,7 @@ namespace UserManagementStaticApp.Pages.Campaign
             string filter = "\"Active\":true,";
             filter += "\"CampaignName\":/^" + Regex.Escape(campaignDetails.CampaignName.Trim()).Replace("/", "\\/") + "$/i";
             filter = "{" + filter + "}";
-            var campaignResponse = await Client.SearchWithMongoQueryAsync("Campaign", 1, 1000, filter);
+            var campaignResponse = await Client.SearchWithMongoQueryAsync("Campaign", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, filter);
             if (campaignResponse.StatusCode != 200)
             {
                 alertmessage = campaignResponse.Result.Message;

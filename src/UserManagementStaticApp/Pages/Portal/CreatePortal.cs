@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -37,7 +38,7 @@ namespace UserManagementStaticApp.Pages.Portal
         PortalViewModel portalViewModel = new PortalViewModel();
         string header = "Create Portal";
         string buttonText = "Create and Save";
-        int pageSize = 10;
+        int pageSize = Constants.DefaultPageSize;
         string previousPortalName = string.Empty;
 
         Validations validations;
@@ -364,7 +365,7 @@ namespace UserManagementStaticApp.Pages.Portal
             cancellationToken.ThrowIfCancellationRequested();
             string escapedPortalName = Regex.Escape(portalViewModel.PortalName.Trim()).Replace("/", "\\/");
             string searchQuery = "{\"Active\":true,\"PortalName\":/^" + escapedPortalName + "$/i}";
-            SwaggerResponse<GetModuleListResponse> searchResponse = await Client.SearchWithMongoQueryAsync("Portal", 1, 1000, searchQuery);
+            SwaggerResponse<GetModuleListResponse> searchResponse = await Client.SearchWithMongoQueryAsync("Portal", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchQuery);
             if(searchResponse.StatusCode != 200)
             {
                 alertmessage = searchResponse.Result.Message;

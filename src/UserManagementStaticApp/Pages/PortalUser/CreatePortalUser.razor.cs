@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -75,7 +76,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
                 }
                 string searchFilter = "{\"Active\":true}";
                 portals = new List<SelectViewModel>();
-                var result = await Client.SearchWithMongoQueryAsync("Portal", 1, 1000, searchFilter);
+                var result = await Client.SearchWithMongoQueryAsync("Portal", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, searchFilter);
 
                 if (result.StatusCode != 200)
                 {
@@ -98,7 +99,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
                     }
                 }
                 users = new List<SelectViewModel>();
-                var resultUsers = await Client.SearchWithMongoQueryAsync("User", 1, 10000, searchFilter);
+                var resultUsers = await Client.SearchWithMongoQueryAsync("User", Constants.DefaultPageNo, 10000, searchFilter);
 
                 if (resultUsers.StatusCode != 200)
                 {
@@ -315,7 +316,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
         {
             cancellationToken.ThrowIfCancellationRequested();
             string searchFilter = JsonConvert.SerializeObject(new { Active = true, PortalId = portalUserViewModel.PortalId, UserId = portalUserViewModel.UserId });
-            var result = await Client.SearchWithMongoQueryAsync("PortalUserDataGrid", 1, 1, searchFilter);
+            var result = await Client.SearchWithMongoQueryAsync("PortalUserDataGrid", Constants.DefaultPageNo, 1, searchFilter);
 
             if (result.StatusCode != 200)
             {

@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -344,7 +345,7 @@ namespace UserManagementStaticApp.Pages.Region
             string escapedName = Regex.Escape(regionViewModel.Name.Trim()).Replace("/", "\\/");
             string filter = "{\"Active\":true,\"Name\":/^" + escapedName + "$/i}";
 
-            var getResponse = await Client.SearchWithMongoQueryAsync("Region", 1, 1000, filter);
+            var getResponse = await Client.SearchWithMongoQueryAsync("Region", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, filter);
             if (getResponse.StatusCode != 200)
             {
                 alertmessage = getResponse.Result.Message;

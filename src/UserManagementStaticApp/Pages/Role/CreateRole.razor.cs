@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -214,7 +215,7 @@ namespace UserManagementStaticApp.Pages.Role
             query += "\"RoleName\":/^" + Regex.Escape(roleViewModel.RoleName.Trim()).Replace("/", "\\/") + "$/i";
 
             query = "{" + query + "}";
-            var role = await Client.SearchWithMongoQueryAsync("Role", 1, 1000, query);
+            var role = await Client.SearchWithMongoQueryAsync("Role", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, query);
             if (role.StatusCode != 200)
             {
                 alertmessage = role.Result.Message;

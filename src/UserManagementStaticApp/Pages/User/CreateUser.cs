@@ -11,6 +11,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using Blazorise;
 using Blazorise.Components;
@@ -772,7 +773,7 @@ namespace UserManagementStaticApp.Pages.User
 
             string SearchQuery = "{\"IdNumber\":/^" + EscapeQueryValue(userDetails.IdNumber.Trim()) + "$/i}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("User", 1, 10, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("User", Constants.DefaultPageNo, Constants.DefaultPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -835,7 +836,7 @@ namespace UserManagementStaticApp.Pages.User
 
             string SearchQuery = "{\"AD\":/^" + EscapeQueryValue(userDetails.AD.Trim()) + "$/i}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("User", 1, 10, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("User", Constants.DefaultPageNo, Constants.DefaultPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -911,7 +912,7 @@ namespace UserManagementStaticApp.Pages.User
 
             string SearchQuery = "{\"EmployeeCode\":/^" + EscapeQueryValue(userDetails.EmployeeCode.Trim()) + "$/i}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("User", 1, 10, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("User", Constants.DefaultPageNo, Constants.DefaultPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -1021,7 +1022,7 @@ namespace UserManagementStaticApp.Pages.User
                 {
                     string SearchQuery = "{\"Active\":true,\"CampaignName\":/^" + EscapeQueryValue(searchString) + "/i}";
 
-                    var response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", 1, 10, SearchQuery);
+                    var response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", Constants.DefaultPageNo, Constants.DefaultPageSize, SearchQuery);
 
                     if (response.StatusCode != 200)
                     {
@@ -1045,7 +1046,7 @@ namespace UserManagementStaticApp.Pages.User
         {
             string SearchQuery = "{\"Active\":true}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("UserFeatures", 1, 1000, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("UserFeatures", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -1080,7 +1081,7 @@ namespace UserManagementStaticApp.Pages.User
         {
             string SearchQuery = "{\"Active\":true}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("UserStatus", 1, 1000, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("UserStatus", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -1104,7 +1105,7 @@ namespace UserManagementStaticApp.Pages.User
         {
             string SearchQuery = "{\"Active\":true}";
 
-            var _response = await Client.SearchWithMongoQueryAsync("UserType", 1, 1000, SearchQuery);
+            var _response = await Client.SearchWithMongoQueryAsync("UserType", Constants.DefaultPageNo, Constants.DefaultMaxPageSize, SearchQuery);
 
             if (_response.StatusCode != 200)
             {
@@ -1134,7 +1135,7 @@ namespace UserManagementStaticApp.Pages.User
                 {
                     string SearchQuery = "{\"Active\":true,\"" + SearchField + "\":/^" + EscapeQueryValue(searchString) + "/i}";
 
-                    var response = await Client.SearchWithMongoQueryAsync(CollectionName, 1, 10, SearchQuery);
+                    var response = await Client.SearchWithMongoQueryAsync(CollectionName, Constants.DefaultPageNo, Constants.DefaultPageSize, SearchQuery);
 
                     if (response.StatusCode != 200)
                     {
@@ -1194,7 +1195,7 @@ namespace UserManagementStaticApp.Pages.User
 
 
             var campaignQuery = "{\"Active\":true,\"_id\":ObjectId(\"" + userViewModel.CampaignId + "\")}";
-            var _response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", 1, 10, campaignQuery);
+            var _response = await Client.SearchWithMongoQueryAIgentAsync("Campaign", Constants.DefaultPageNo, Constants.DefaultPageSize, campaignQuery);
 
             if (_response.StatusCode != 200)
             {

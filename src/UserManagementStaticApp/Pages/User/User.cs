@@ -12,6 +12,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using System.Threading.Tasks;
+using UserManagementStaticApp.Helper;
 using UserManagementStaticApp.Services;
 using UserManagementStaticApp.ViewModel;
 
@@ -320,7 +321,7 @@ namespace UserManagementStaticApp.Pages.User
         private Alert notificationAlert;
         private AlertDescription notificationAlertDescription;
 
-        private int pageSize = 10;
+        private int pageSize = Constants.DefaultPageSize;
         private int pageNo = 0;
         private bool pageProgressVisible;
         private bool hidePrevious;
