@@ -533,7 +533,7 @@ namespace UserManagementStaticApp.Pages.Campaign
             }
             else
             {
-                if (JsonConvert.DeserializeObject<List<CampaignViewModel>>(campaignResponse.Result.Result.ToString()).Select(x => x.CampaignName.ToLower()).ToList().Contains(campaignDetails.CampaignName.ToLower()))
+                if (JsonConvert.DeserializeObject<List<CampaignViewModel>>(campaignResponse.Result.Result.ToString()).Select(x => x.CampaignName.ToLower()).ToList().Contains(campaignDetails.CampaignName.Trim().ToLower()))
                 {
                     e.ErrorText = "Campaign name already exists";
                     e.Status = ValidationStatus.Error;

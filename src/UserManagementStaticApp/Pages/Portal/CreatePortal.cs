@@ -374,7 +374,7 @@ namespace UserManagementStaticApp.Pages.Portal
             else
             {
                 List<string> portalNames = JsonConvert.DeserializeObject<List<PortalViewModel>>(searchResponse.Result.Result.ToString()).Select(x => x.PortalName.ToLower()).ToList();
-                if(portalNames.Contains(portalViewModel.PortalName.ToLower()))
+                if(portalNames.Contains(portalViewModel.PortalName.Trim().ToLower()))
                 {
                     e.ErrorText = "Portal name already exists.";
                     e.Status = ValidationStatus.Error;

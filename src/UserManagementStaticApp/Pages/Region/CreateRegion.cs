@@ -355,7 +355,7 @@ namespace UserManagementStaticApp.Pages.Region
             {
                 var resultContent = JsonConvert.DeserializeObject<List<RegionViewModel>>(getResponse.Result.Result.ToString());
                 var regionNames = resultContent.Select(x => x.Name.ToLower()).ToList();
-                if (regionNames.Contains(regionViewModel.Name.ToLower()))
+                if (regionNames.Contains(regionViewModel.Name.Trim().ToLower()))
                 {
                     e.ErrorText = "Region name already exists";
                     e.Status = ValidationStatus.Error;

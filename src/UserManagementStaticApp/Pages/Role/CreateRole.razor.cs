@@ -225,7 +225,7 @@ namespace UserManagementStaticApp.Pages.Role
             {
                 List<string> listRoles = JsonConvert.DeserializeObject<List<RoleViewModel>>(role.Result.Result.ToString()).Select(x => x.RoleName.ToLower()).ToList();
 
-                if (listRoles.Contains(roleViewModel.RoleName.ToLower()))
+                if (listRoles.Contains(roleViewModel.RoleName.Trim().ToLower()))
                 {
                     e.ErrorText = "Role name already exists";
                     e.Status = ValidationStatus.Error;

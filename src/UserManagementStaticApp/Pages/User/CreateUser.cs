@@ -747,7 +747,7 @@ namespace UserManagementStaticApp.Pages.User
             }
             else if (!string.IsNullOrEmpty(Id))
             {
-                if (!string.Equals(previousIdNumber.Trim(), userDetails.IdNumber.Trim()))
+                if (!string.Equals(previousIdNumber.Trim().ToLower(), userDetails.IdNumber.Trim().ToLower()))
                 {
                     await SearchIdNumber(e, cancellationToken);
                 }
@@ -782,8 +782,8 @@ namespace UserManagementStaticApp.Pages.User
             }
             else
             {
-                var idNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.IdNumber).ToList();
-                if (idNumbers.Contains(userDetails.IdNumber))
+                var idNumbers = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.IdNumber.ToLower()).ToList();
+                if (idNumbers.Contains(userDetails.IdNumber.Trim().ToLower()))
                 {
                     e.ErrorText = "ID Number already exists";
                     e.Status = ValidationStatus.Error;
@@ -891,7 +891,7 @@ namespace UserManagementStaticApp.Pages.User
             }
             else if (!string.IsNullOrEmpty(Id))
             {
-                if (!string.Equals(previousEmployeeCode.Trim(), userDetails.EmployeeCode.Trim()))
+                if (!string.Equals(previousEmployeeCode.Trim().ToLower(), userDetails.EmployeeCode.Trim().ToLower()))
                 {
                     await SearchEmployeeCode(e, cancellationToken);
                 }
@@ -921,8 +921,8 @@ namespace UserManagementStaticApp.Pages.User
             }
             else
             {
-                var employeeCodes = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.EmployeeCode).ToList();
-                if (employeeCodes.Contains(userDetails.EmployeeCode))
+                var employeeCodes = JsonConvert.DeserializeObject<List<UserViewModel>>(_response.Result.Result.ToString()).Select(x => x.EmployeeCode.ToLower()).ToList();
+                if (employeeCodes.Contains(userDetails.EmployeeCode.Trim().ToLower()))
                 {
                     e.ErrorText = "Employee Code already exists";
                     e.Status = ValidationStatus.Error;
