@@ -356,7 +356,7 @@ namespace UserManagementStaticApp.Pages.User
             builder.OpenComponent<TextEdit>(0);
             builder.AddAttribute(1, "Placeholder", "Please enter RSA ID");
             builder.AddAttribute(2, "MaskType", MaskType.RegEx);
-            builder.AddAttribute(3, "EditMask", "^[0-9]{13}*$");
+            builder.AddAttribute(3, "EditMask", "^[0-9]{0,13}$");
             builder.AddAttribute(4, "Text", userDetails.IdNumber);
             builder.AddAttribute(5, "TextChanged", EventCallback.Factory.Create<string>(this, value => userDetails.IdNumber = value));
             builder.AddAttribute(6, "TextExpression", (Expression<Func<string>>)(() => userDetails.IdNumber));
