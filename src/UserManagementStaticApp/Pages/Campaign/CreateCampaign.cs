@@ -529,6 +529,7 @@ namespace UserManagementStaticApp.Pages.Campaign
             {
                 alertmessage = campaignResponse.Result.Message;
                 notificationAlert.Show();
+                uniqueCheck = false;
 
             }
             else

@@ -370,6 +370,7 @@ namespace UserManagementStaticApp.Pages.Portal
             {
                 alertmessage = searchResponse.Result.Message;
                 notificationAlert.Show();
+                uniqueCheck = false;
             }
             else
             {

@@ -322,6 +322,7 @@ namespace UserManagementStaticApp.Pages.PortalUser
             {
                 alertmessage = result.Result.Message;
                 notificationAlert.Show();
+                uniqueCheck = false;
                 return;
             }
             List<PortalUserViewModel> portalUsers = JsonConvert.DeserializeObject<List<PortalUserViewModel>>(result.Result.Result.ToString());

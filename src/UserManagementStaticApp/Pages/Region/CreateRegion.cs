@@ -350,6 +350,7 @@ namespace UserManagementStaticApp.Pages.Region
             {
                 alertmessage = getResponse.Result.Message;
                 notificationAlert.Show();
+                uniqueCheck = false;
             }
             else
             {

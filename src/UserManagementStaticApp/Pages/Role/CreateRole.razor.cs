@@ -220,6 +220,7 @@ namespace UserManagementStaticApp.Pages.Role
             {
                 alertmessage = role.Result.Message;
                 notificationAlert.Show();
+                uniqueCheck = false;
             }
             else
             {

@@ -779,6 +779,7 @@ namespace UserManagementStaticApp.Pages.User
             {
                 alertmessage = _response.Result.Message;
                 notificationAlert.Show();
+                uniqueIdNumberCheck = false;
             }
             else
             {
@@ -842,6 +843,7 @@ namespace UserManagementStaticApp.Pages.User
             {
                 alertmessage = _response.Result.Message;
                 notificationAlert.Show();
+                uniqueADCheck = false;
             }
             else
             {
@@ -918,6 +920,7 @@ namespace UserManagementStaticApp.Pages.User
             {
                 alertmessage = _response.Result.Message;
                 notificationAlert.Show();
+                uniqueEmployeeCodeCheck = false;
             }
             else
             {
